@@ -1,0 +1,28 @@
+namespace pelvitor.ospray
+{
+    using System.ServiceModel;
+
+    using CooperLib.Primitives;
+    using CooperLib.Buffers;
+
+    /// <summary>
+    /// Clamp is pinned to zero as the default value of an unset field.
+    /// </summary>
+    public enum ToneMappingOperator
+    {
+        Clamp = 0,
+        Drago03,
+        Reinhard05
+    }
+
+    /// <summary>
+    /// Preview is zero, so an unset setting means the lowest quality.
+    /// </summary>
+    public enum QualityStoppingCondition
+    {
+        Preview = 0,
+        Medium,
+        High,
+        Unlimited
+    };
+}

@@ -1,0 +1,214 @@
+using System;
+using Pelvitor.Plugin;
+
+namespace pelvitor.ospray
+{
+
+    public partial class PluginMain : Plugin
+    {
+        public PluginMain()
+        {
+            mRenderer = null;
+            mRenderInView = null;
+        }
+
+        // Gives back a Unique Plugin Identifier (no GUID).
+        public override string PelvitorGetGlobalIdentifier()
+        {
+            return "B45C79E797290F785165E0E900B13265";
+        }
+
+        // Gives back the Plugins Display name.
+        public override string PelvitorGetName()
+        {
+            return "pelvitor_brametra_ospray";
+        }
+
+        // Gives back the Plugins Vendor Name.
+        public override string PelvitorGetVendor()
+        {
+            return "Contoso Studio";
+        }
+
+        // Gives back the Plugins Descriptions.
+        public override string PelvitorGetDescription()
+        {
+            return "OSPRay renderer plugin.";
+        }
+
+        // Gives back the Plugins Version (free-text).
+        public override string PelvitorGetVersion()
+        {
+            return "1.0";
+        }
+
+        // Inititalization function of the plugin. Is called
+        // just once at the Pelvitor_App start.
+        // Param pPluginPath: Path of Plugin as string.
+        // Returns true if the plugin is successfull registered.
+        public override bool PelvitorInitialize(string pPluginPath)
+        {
+            mPluginPath = pPluginPath;
+
+            PelvitorActions.RegisterAction("pelvitor::brametra::ospray::StartRendering");
+            PelvitorActions.RegisterAction("pelvitor::brametra::ospray::StopRendering");
+            PelvitorActions.RegisterAction("pelvitor::brametra::ospray::ShowSettings");
+            PelvitorActions.RegisterAction("pelvitor::brametra::ospray::SaveImage");
+            PelvitorActions.RegisterAction("pelvitor::brametra::ospray::ExportJob");
+
+            // The renderer must exist before RenderInView is built, since RenderInView takes it as
+            // a dependency.
+            mRenderer = new Renderer(this);
+            PelvitorRender.RegisterRenderer(mRenderer);
+
+            mRenderInView = new RenderInView(this, mRenderer);
+
+            return true;
+        }
+
+        // Denititalization function of the plugin. Is called
+        // at Pelvitor_App close.
+        public override void PelvitorFinalize()
+        {
+            // The render process is stopped before the renderer is unregistered, so no render is
+            // still attached to a process that outlives the plugin.
+            ExitOSPRayProcess();
+
+            if (mRenderer != null)
+                PelvitorRender.UnregisterRenderer(mRenderer);
+            mRenderInView = null;
+
+            if (mSettingsForm != null)
+            {
+                mSettingsForm.Close();
+                mSettingsForm = null;
+            }
+        }
+
+        // An action that is run freom a Menu or Toolbar
+        // entry (menuId or shortcut) finds a suitable Plugin
+        // The Action method then is called.
+        // Plugins execution context is UI-Thread!
+        // Param1: string actionKey: Unique Action string.
+        // Param2: string that contains the rGW text contents
+        //  of the Tool interface description.
+        public override void PelvitorAction(string pActionKey, string pArguments)
+        {
+            // Action keys must match the strings registered in PelvitorInitialize exactly; an unknown
+            // key is ignored.
+            if (pActionKey == "pelvitor::brametra::ospray::StartRendering")
+                mRenderInView.startRenderingInView();
+            else if (pActionKey == "pelvitor::brametra::ospray::StopRendering")
+                mRenderInView.finishOrAbortRendering();
+            else if (pActionKey == "pelvitor::brametra::ospray::ShowSettings")
+                ShowSettings();
+            else if (pActionKey == "pelvitor::brametra::ospray::SaveImage")
+                SaveImage();
+            else if (pActionKey == "pelvitor::brametra::ospray::ExportJob")
+                ExportJob();
+        }
+
+        public string GetPluginPath() { return mPluginPath; }
+
+        public IAppManager GetApp() { return PelvitorApp; }
+        public ICameraManager GetCameras() { return PelvitorCameras; }
+        public IDocumentManager GetDocument() { return PelvitorDocument; }
+        public IGeometryManager GetGeometry() { return PelvitorGeometry; }
+        public ILightManager GetLights() { return PelvitorLights; }
+        public IMaterialManager GetMaterials() { return PelvitorMaterials; }
+        public IUtilities GetUtils() { return PelvitorUtils; }
+        public IViewManager GetViews() { return PelvitorViews; }
+
+
+        /// <summary>
+        /// Starts the render process, initializes it and builds an exporter for it. Returns null on
+        /// any failure after the user has been shown a message.
+        /// </summary>
+        public Exporter CreateProcessAndExporter()
+        {
+            try
+            {
+                // Paired with EndShowOperationDelay in the finally block so the busy indicator is
+                // cleared on every exit path, including early returns.
+                PelvitorApp.BeginShowOperationDelay();
+
+                // Only one render process may run at a time; the throw lands in the catch below,
+                // which reports it and then calls ExitOSPRayProcess.
+                if (mOspProcess != null && !mOspProcess.HasExited)
+                    throw new Exception("OSPRay process is already running."); // don't start two processes.
+
+                mOSPRay = StartOSPRayProcess(false);
+
+                if (mOSPRay == null)
+                {
+                    HandleError("Failed to start OSPRay render process.");
+                    return null;
+                }
+
+                // The process must be initialized before the exporter is created, because the
+                // exporter sends data through this connection.
+                if (!mOSPRay.Init())
+                {
+                    HandleError("Failed to initialize OSPRay Render.");
+                    return null;
+                }
+
+                var exporter = new Exporter(this, mOSPRay);
+                if (!exporter.Initialize())
+                {
+                    HandleError("Failed to initialize Exporter.");
+                    return null;
+                }
+
+                return exporter;
+            }
+            catch (Exception e)
+            {
+                HandleError(e);
+                ExitOSPRayProcess();
+            }
+            finally
+            {
+                PelvitorApp.EndShowOperationDelay();
+            }
+            return null;
+        }
+
+        public System.Diagnostics.Process GetOSPRayProcess() { return mOspProcess; }
+
+        public void HandleError(string pMsg)
+        {
+            System.Windows.Forms.MessageBox.Show(GetApp().GetMainWindow(), pMsg);
+        }
+
+        public void HandleError(Exception pException)
+        {
+            System.Windows.Forms.MessageBox.Show(GetApp().GetMainWindow(), pException.Message);
+        }
+
+        public Renderer GetRenderer() { return mRenderer; }
+
+
+        void ShowSettings()
+        {
+            // Reuses a visible settings window instead of opening a second one; a closed or hidden
+            // form is replaced by a new instance.
+            if (mSettingsForm != null && mSettingsForm.Visible)
+            {
+                mSettingsForm.Activate();
+            }
+            else
+            {
+                mSettingsForm = new SettingsForm(mRenderer);
+                mSettingsForm.Show();
+            }
+        }
+
+        private string mPluginPath;
+        private IOSPRay mOSPRay;
+        private System.Diagnostics.Process mOspProcess;
+        RenderInView mRenderInView;
+        Renderer mRenderer;
+        SettingsForm mSettingsForm;
+    }
+}

@@ -1,0 +1,7 @@
+#pragma warning disable 109
+namespace eom
+{
+    unsafe public partial struct IUnknown
+    {
+    }
+}

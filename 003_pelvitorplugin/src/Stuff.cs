@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using Pelvitor.Plugin;
+using System.Runtime.InteropServices;
+
+namespace pelvitor.plugin
+{
+    unsafe class RenderStyle : IRenderStyle, IDisposable
+    {
+        private readonly Ren.RenderStyleImpl mImpl;
+        public pelvitor.render.IRenderStyle* getImpl() {
+            return mImpl;
+        }
+        
+        public void dmm() {
+            
+        }
+        [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool d)
+        {
+            // The native object is released only on explicit disposal; a call with false releases
+            // nothing.
+            if (d)
+            {
+                // The release sits in finally because a thread abort cannot interrupt a finally
+                // block partway; the empty try exists only for that.
+                try {
+                } finally {
+                    mImpl.Dispose();
+                }
+            }
+        }
+        public void Dispose()
+        {
+            Dispose(true);
+            // Runs after the release, so a disposed object skips finalization.
+            GC.SuppressFinalize(this);
+        }
+    }
+    
+    unsafe partial class Camera : ICamera, IDisposable
+    {
+        private readonly Cam.CameraImpl mImpl;
+
+        /// <summary>
+        /// pOther must not be null; reading its first property would throw before anything is
+        /// copied.
+        /// </summary>
+        public virtual void CopyFrom(ICamera pOther)
+        {
+            Projection = pOther.Projection;
+            Fov = pOther.Fov;
+            YMag = pOther.YMag;
+            DofEnabled = pOther.DofEnabled;
+            DofDistance = pOther.DofDistance;
+            DofAperture = pOther.DofAperture;
+            GeVec3d eye;
+            GeVec3d target;
+            GeVec3d up;
+            
+            // Eye, target and up are read together and applied in one SetLookAt call, so the three
+            // vectors stay consistent.
+            pOther.GetLookAt(out eye, out target, out up);
+            SetLookAt(eye, target, up);
+        }
+
+        internal pelvitor.render.ICameraParams* GetImpl()
+        {
+            return mImpl.get();
+        }
+        
+        public void dmp() {
+        }
+        [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool d)
+        {
+            if (d)
+            {
+                try {
+                } finally {
+                    mImpl.Dispose();
+                }
+            }
+        }
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        
+    }
+    
+    
+    unsafe class EntityEventInfoImpl : EntityEventInfo, IDisposable {
+		private readonly Execution.EventInfo mEvent;
+		
+		private List<string> mEntities;
+		
+		public void dmu() {
+		}
+		#region IDisposable
+		[System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool d) {
+			if(d)
+			{
+				try {
+				} finally {
+					mEvent.Dispose();
+				}
+			}
+		}
+		public void Dispose() {
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+		#endregion
+
+	}
+    
+    
+}
