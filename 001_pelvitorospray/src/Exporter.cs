@@ -913,11 +913,21 @@ namespace pelvitor.ospray
                 // kind becomes Point.
                 case Pelvitor.Plugin.LightType.ltCone: return LightType.Spot;
                 case Pelvitor.Plugin.LightType.ltSpot: return LightType.Directional;
-                case Pelvitor.Plugin.LightType.ltSun: return LightType.Distant;
+                case Pelvitor.Plugin.LightType.ltSun: return LightType.Directional;
             }
 
             return LightType.Point;
         }
+
+        private uint ExportScene() { throw new NotImplementedException(); }
+
+        public void ExportCamera(ICamera pCamera) { throw new NotImplementedException(); }
+
+        private long ExportTexture(IImage pImage, bool pIsBumpMap) { throw new NotImplementedException(); }
+
+        private long ExportTexture(String pFileName, bool pIsBumpMap) { throw new NotImplementedException(); }
+
+        public static Light ConvertLight(ILight pLight, double pScaleFactor) { throw new NotImplementedException(); }
 
         /* Private members */
         private IOSPRay mOSPRay;

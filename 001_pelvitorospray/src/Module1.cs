@@ -8,62 +8,62 @@ using pelvitor.ospray;
 
 internal partial class Module1
     {
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("FreeImage.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static unsafe void FreeImage_Unload(FIBITMAP* arg_0);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("FreeImage.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static unsafe uint FreeImage_GetHeight(FIBITMAP* arg_0);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("FreeImage.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static unsafe uint FreeImage_GetWidth(FIBITMAP* arg_0);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+        [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static unsafe sbyte* XStringChars(pelvitor.XString* arg_0);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+        [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static unsafe std.bo* XStringToStdString(pelvitor.XString* arg_0);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static unsafe int eprAtomicIncrement(int* arg_0);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static unsafe void eomFree(void* arg_0);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("FreeImage.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static unsafe FIBITMAP* FreeImage_TmoReinhard05(FIBITMAP* arg_0, double arg_4, double arg_C);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("FreeImage.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static unsafe FIBITMAP* FreeImage_TmoDrago03(FIBITMAP* arg_0, double arg_4, double arg_C);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("FreeImage.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static unsafe byte* FreeImage_GetBits(FIBITMAP* arg_0);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("msvcr100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static unsafe int memcpy_s(void* arg_0, uint arg_4, void* arg_8, uint arg_C);
 
-        [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("FreeImage.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static unsafe FIBITMAP* FreeImage_AllocateT(FREE_IMAGE_TYPE arg_0, int arg_4, int arg_8, int arg_C, uint arg_10, uint arg_14, uint arg_18);
@@ -465,4 +465,29 @@ internal partial class Module1
             result.z = (float)((double)pC.B / 255.0);
             return result;
         }
+
+        internal static unsafe FIBITMAP* sy;
+        internal static unsafe FIBITMAP* sz;
+        internal static unsafe FIBITMAP* sw;
+        internal static unsafe FIBITMAP* sx;
+
+        [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [SuppressUnmanagedCodeSecurity]
+        internal extern static unsafe int xi(std.bo* arg_0, uint arg_4, uint arg_8, sbyte* arg_C, uint arg_10);
+
+        [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+        [SuppressUnmanagedCodeSecurity]
+        internal extern static unsafe void xs(rapidjson.cl* arg_0, rapidjson.Type arg_4);
+
+        [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+        [SuppressUnmanagedCodeSecurity]
+        internal extern static unsafe void xq(rapidjson.cq* arg_0, sbyte* arg_4, uint arg_8);
+
+        [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+        [SuppressUnmanagedCodeSecurity]
+        internal extern static unsafe void xo(rapidjson.cl* arg_0, double arg_4);
+
+        [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+        [SuppressUnmanagedCodeSecurity]
+        internal extern static unsafe void abg(rapidjson.cq* arg_0, [MarshalAs(UnmanagedType.U1)] bool arg_4);
     }

@@ -204,6 +204,14 @@ namespace pelvitor.ospray
             }
         }
 
+        IOSPRay StartOSPRayProcess(bool pDebug) { throw new NotImplementedException(); }
+
+        public void ExitOSPRayProcess() { throw new NotImplementedException(); }
+
+        void SaveImage() { throw new NotImplementedException(); }
+
+        void ExportJob() { throw new NotImplementedException(); }
+
         private string mPluginPath;
         private IOSPRay mOSPRay;
         private System.Diagnostics.Process mOspProcess;

@@ -170,6 +170,8 @@ namespace pelvitor.plugin
             }
         }
 
+		internal unsafe osg.Image* getInternalImage() { throw new NotImplementedException(); }
+
 		[HandleProcessCorruptedStateExceptions]
 		protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] Boolean pDisposing)
 		{

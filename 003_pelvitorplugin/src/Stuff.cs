@@ -64,6 +64,17 @@ namespace pelvitor.plugin
             SetLookAt(eye, target, up);
         }
 
+        public Camera() { mImpl = new Cam.CameraImpl(); }
+
+        public virtual CameraProjection Projection { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
+        public virtual double Fov { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
+        public virtual double YMag { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
+        public virtual bool DofEnabled { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
+        public virtual double DofDistance { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
+        public virtual double DofAperture { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
+        public virtual void GetLookAt(out GeVec3d pEye, out GeVec3d pTarget, out GeVec3d pUp) { throw new NotImplementedException(); }
+        public virtual void SetLookAt(GeVec3d pEye, GeVec3d pTarget, GeVec3d pUp) { throw new NotImplementedException(); }
+
         internal pelvitor.render.ICameraParams* GetImpl()
         {
             return mImpl.get();

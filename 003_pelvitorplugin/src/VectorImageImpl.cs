@@ -75,6 +75,8 @@ namespace pelvitor.plugin
             fileStream.Close();
         }
 
+        public virtual void Save(Stream pStream, Pelvitor.Plugin.VectorImageFormat pFormat) { throw new NotImplementedException(); }
+
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool d)
         {

@@ -56,7 +56,7 @@ namespace Pelvitor.Plugin
 			return a;
 		}
 
-		internal static pelvitor.ospray.Vector3f ToVector3f(System.Drawing.Color pC)
+		internal static pelvitor.ospray.Vector3f ToVector3f(this System.Drawing.Color pC)
 		{
 			pelvitor.ospray.Vector3f a;
 			a = default(pelvitor.ospray.Vector3f);
@@ -67,7 +67,7 @@ namespace Pelvitor.Plugin
 			return a;
 		}
 
-		internal static float[] ToFloatArray(GeVec2f[] pVA, GeMatrix pTransform)
+		internal static float[] ToFloatArray(this GeVec2f[] pVA, GeMatrix pTransform)
 		{
 			float[] b;
 			int c, d;
@@ -103,7 +103,7 @@ namespace Pelvitor.Plugin
 			return b;
 		}
 
-		internal static float[] ToFloatArray(GeVec3f[] pVA)
+		internal static float[] ToFloatArray(this GeVec3f[] pVA)
 		{
 			float[] b;
 			int c, d;
@@ -125,7 +125,7 @@ namespace Pelvitor.Plugin
 			return b;
 		}
 
-		internal static float[] ToFloatArray(GeMatrix pM)
+		internal static float[] ToFloatArray(this GeMatrix pM)
 		{
 			int a;
 			float[] b = new float[16];
@@ -279,5 +279,10 @@ namespace Pelvitor.Plugin
 			}
 			return FreeImage_GetBits(uw);
 		}
+
+		internal static FIBITMAP* ux;
+		internal static FIBITMAP* uy;
+		internal static FIBITMAP* uv;
+		internal static FIBITMAP* uw;
 	}
 }

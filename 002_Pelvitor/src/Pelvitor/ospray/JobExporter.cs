@@ -16,6 +16,16 @@ namespace pelvitor.ospray
 			mMain = pMain;
 		}
 		
+		private unsafe void ExportAmbientLight(OsprayJsonWriter* json, Light pLight, string pId) { throw new NotImplementedException(); }
+
+		private unsafe void ExportSpotLight(OsprayJsonWriter* json, Light pLight, string pId) { throw new NotImplementedException(); }
+
+		private unsafe void ExportPointLight(OsprayJsonWriter* json, Light pLight, string pId) { throw new NotImplementedException(); }
+
+		private unsafe void ExportDirectionalLight(OsprayJsonWriter* json, Light pLight, string pId) { throw new NotImplementedException(); }
+
+		private unsafe void ExportAreaLight(OsprayJsonWriter* json, Light pLight, string pId) { throw new NotImplementedException(); }
+
 		private unsafe void ExportLight(OsprayJsonWriter* json, Light pLight, string pId) {
 			// Missing lights and lights with zero intensity add nothing to the scene, so nothing
 			// is written for them.

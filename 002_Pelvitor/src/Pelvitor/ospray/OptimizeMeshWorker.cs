@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Pelvitor.Plugin;
 
 namespace pelvitor.ospray
 {
@@ -61,15 +62,15 @@ namespace pelvitor.ospray
 					
 					// A null result leaves data.Id untouched, so that mesh gets no OSPRay mesh.
 					if (optimized != null) {
-						ulong materialId = mExporter.ExportMeshMaterial(data.RawMesh.geMesh);
+						long materialId = mExporter.ExportMeshMaterial(data.RawMesh.geMesh);
 						
 						float[] textureCoords = null;
 						// Texture coordinates are passed only for textured meshes; otherwise null
 						// goes to CreateMesh.
 						if (mExporter.IsMeshTextured(data.RawMesh.geMesh)) {
-							textureCoords = optimized.TexCoords.GetFloatArray();
+							textureCoords = optimized.TexCoords.ToFloatArray(null);
 						}
-						data.Id = mOSPRay.CreateMesh(optimized.Vertices.GetFloatArray(), optimized.Normals.GetFloatArray(), 
+						data.Id = mOSPRay.CreateMesh(optimized.Vertices.ToFloatArray(), optimized.Normals.ToFloatArray(), 
 						                             textureCoords, optimized.Indices, materialId);
 					}
 				}

@@ -26,9 +26,9 @@ namespace pelvitor.ospray
 		private byte[] mLatestImageData;
 		private int mLatestImageWidth;
 		private int mLatestImageHeight;
-		private unsafe IRenderOverlay *mRenderOverlay;
-		private unsafe ChangeListener *mChangeListener;
-		private unsafe IView *mActiveView;
+		private unsafe IRenderOverlay mRenderOverlay;
+		private unsafe ChangeListener mChangeListener;
+		private unsafe IView mActiveView;
 		private Boolean mShowOverlayOnNextUpdate;
 		/// <summary>
 		/// Set only by the lock-camera timer, which edits restart, so the lock returns only after
@@ -64,7 +64,7 @@ namespace pelvitor.ospray
 			return 0;
 		}
 
-		public virtual void SetFramebuffer(Byte[] pBuffer, Int32 pWidth, Int32 pHeight, PixelFormat pFormat)
+		public virtual void SetFramebuffer(Byte[] pBuffer, Int32 pWidth, Int32 pHeight, Pelvitor.Plugin.PixelFormat pFormat)
 		{
 			mFramebuffer = pBuffer;
 		}
@@ -146,6 +146,10 @@ namespace pelvitor.ospray
 			return mLatestImageHeight;
 		}
 		
+		public void startRenderingInView() { throw new NotImplementedException(); }
+
+		private void cleanUpRendering() { throw new NotImplementedException(); }
+
 		private void lockCamera(Object pState)
 		{
 			mCameraLocked = true;

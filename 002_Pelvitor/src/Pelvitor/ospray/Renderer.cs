@@ -5,6 +5,7 @@ using System.Threading;
 using Pelvitor.Plugin;
 using System.ServiceModel;
 using System.Diagnostics;
+using pelvitor.plugin;
 
 namespace pelvitor.ospray {
     public partial class Renderer : IRenderer {
@@ -166,7 +167,7 @@ namespace pelvitor.ospray {
                             mExporter.UpdateSunLight(sunColor, sunPower, sunAzimuth, sunAltitude);
                         }
 
-                        ospray.SetRenderResolution((uint)pWidth, (uint)pHeight);
+                        ospray.SetRenderResolution(pWidth, pHeight);
                         ospray.SetRenderSettings(mRenderSettings);
 
                         // Stored so other parts of the class know the size of the image being
@@ -999,7 +1000,7 @@ namespace pelvitor.ospray {
 
             if (Callback != null) {
                 // Tells the host to release the buffer before mImageBuffer is gone.
-                Callback.SetFramebuffer(null, 0, 0, PixelFormat.FLOAT4);
+                Callback.SetFramebuffer(null, 0, 0, Pelvitor.Plugin.PixelFormat.RgbaFloat);
             }
 
             // Kills the engine process, so every session starts with a new process.
@@ -1014,10 +1015,10 @@ namespace pelvitor.ospray {
             mMain.Invoke(cb, null, true);
         }
 
-        private void UpdateFramebuffer(uint pWidth, uint pHeight, PixelFormat pFormat) {
+        private void UpdateFramebuffer(uint pWidth, uint pHeight, Pelvitor.Plugin.PixelFormat pFormat) {
             // Size in bytes is width x height x bytes per pixel, computed as ulong. Example: 1920
             // x 1080 with 16-byte FLOAT4 pixels gives 33,177,600 bytes.
-            ulong neededSize = (ulong)pWidth * (ulong)pHeight * PluginHelpers.BytesPerPixel(pFormat);
+            ulong neededSize = OspRayModule.GetBufferSize((int)pWidth, (int)pHeight, pFormat);
 
             byte[] ibuf = mImageBuffer;
             // The buffer is reused when the size matches, so the host keeps the same array between
@@ -1047,6 +1048,14 @@ namespace pelvitor.ospray {
 
             return 0.0f;
         }
+
+        private void UpdateImage(object pState) { throw new NotImplementedException(); }
+
+        private ChoicePropertyValue GetChoicePropValue(QualityStoppingCondition pValue) { throw new NotImplementedException(); }
+
+        private ChoicePropertyValue GetChoicePropValue(BackgroundType pValue) { throw new NotImplementedException(); }
+
+        private ChoicePropertyValue GetChoicePropValue(ToneMappingOperator pValue) { throw new NotImplementedException(); }
 
         /// <summary>
         /// Milliseconds between interactive image refreshes.

@@ -1,0 +1,7 @@
+#pragma warning disable 109
+namespace Pelvitor.Plugin
+{
+    unsafe public partial struct FIBITMAP
+    {
+    }
+}

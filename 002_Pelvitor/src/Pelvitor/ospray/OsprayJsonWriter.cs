@@ -1,0 +1,9 @@
+namespace pelvitor.ospray
+{
+	/// <summary>
+	/// Writes an OSPRay job file.
+	/// </summary>
+	class OsprayJsonWriter
+	{
+	}
+}

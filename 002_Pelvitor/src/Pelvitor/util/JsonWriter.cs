@@ -1,0 +1,7 @@
+#pragma warning disable 109
+namespace pelvitor.util
+{
+    unsafe public partial struct JsonWriter
+    {
+    }
+}

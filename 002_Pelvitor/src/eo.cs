@@ -1,0 +1,4 @@
+#pragma warning disable 109
+unsafe public partial struct eo
+{
+}

@@ -1,0 +1,13 @@
+namespace rapidjson
+{
+    public enum Type
+    {
+        kNullType,
+        kFalseType,
+        kTrueType,
+        kObjectType,
+        kArrayType,
+        kStringType,
+        kNumberType
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the host's native event info.
+using System;
+
+namespace Execution
+{
+    public partial class EventInfo : IDisposable
+    {
+        public void Dispose() { }
+    }
+}

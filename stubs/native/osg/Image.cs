@@ -1,0 +1,7 @@
+// Stand-in for the host's native image (osg::Image).
+namespace osg
+{
+    unsafe public partial struct Image
+    {
+    }
+}
