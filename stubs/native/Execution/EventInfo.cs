@@ -5,6 +5,8 @@ namespace Execution
 {
     public partial class EventInfo : IDisposable
     {
-        public void Dispose() { }
+        public bool Released;
+
+        public void Dispose() { Released = true; }
     }
 }
