@@ -16,6 +16,11 @@ namespace pelvitor.plugin
             this.mImpl = null;
         }
 
+		public unsafe ImageImpl(bc* pImpl)
+        {
+            this.mImpl = pImpl;
+        }
+
 		private unsafe void ReleaseImpl()
 		{
 			bc* impl = this.mImpl;
@@ -170,7 +175,16 @@ namespace pelvitor.plugin
             }
         }
 
-		internal unsafe osg.Image* getInternalImage() { throw new NotImplementedException(); }
+		internal unsafe osg.Image* getInternalImage()
+		{
+			bc* impl = this.mImpl;
+			// No holder, or a holder whose handle is released, holds no image.
+			if (impl == null || impl->handle == 0)
+			{
+				return null;
+            }
+			return impl->image;
+        }
 
 		[HandleProcessCorruptedStateExceptions]
 		protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] Boolean pDisposing)

@@ -8,6 +8,9 @@ namespace pelvitor.plugin
     unsafe class RenderStyle : IRenderStyle, IDisposable
     {
         private readonly Ren.RenderStyleImpl mImpl;
+
+        public RenderStyle(Ren.RenderStyleImpl pImpl) { mImpl = pImpl; }
+
         public pelvitor.render.IRenderStyle* getImpl() {
             return mImpl;
         }
@@ -66,14 +69,26 @@ namespace pelvitor.plugin
 
         public Camera() { mImpl = new Cam.CameraImpl(); }
 
-        public virtual CameraProjection Projection { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
-        public virtual double Fov { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
-        public virtual double YMag { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
-        public virtual bool DofEnabled { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
-        public virtual double DofDistance { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
-        public virtual double DofAperture { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
-        public virtual void GetLookAt(out GeVec3d pEye, out GeVec3d pTarget, out GeVec3d pUp) { throw new NotImplementedException(); }
-        public virtual void SetLookAt(GeVec3d pEye, GeVec3d pTarget, GeVec3d pUp) { throw new NotImplementedException(); }
+        public virtual CameraProjection Projection { get { return (CameraProjection)GetImpl()->projection; } set { GetImpl()->projection = (int)value; } }
+        public virtual double Fov { get { return GetImpl()->fov; } set { GetImpl()->fov = value; } }
+        public virtual double YMag { get { return GetImpl()->ymag; } set { GetImpl()->ymag = value; } }
+        public virtual bool DofEnabled { get { return GetImpl()->dofEnabled; } set { GetImpl()->dofEnabled = value; } }
+        public virtual double DofDistance { get { return GetImpl()->dofDistance; } set { GetImpl()->dofDistance = value; } }
+        public virtual double DofAperture { get { return GetImpl()->dofAperture; } set { GetImpl()->dofAperture = value; } }
+        public virtual void GetLookAt(out GeVec3d pEye, out GeVec3d pTarget, out GeVec3d pUp)
+        {
+            pelvitor.render.ICameraParams* impl = GetImpl();
+            pEye = impl->eye;
+            pTarget = impl->target;
+            pUp = impl->up;
+        }
+        public virtual void SetLookAt(GeVec3d pEye, GeVec3d pTarget, GeVec3d pUp)
+        {
+            pelvitor.render.ICameraParams* impl = GetImpl();
+            impl->eye = pEye;
+            impl->target = pTarget;
+            impl->up = pUp;
+        }
 
         internal pelvitor.render.ICameraParams* GetImpl()
         {
@@ -107,6 +122,8 @@ namespace pelvitor.plugin
 		private readonly Execution.EventInfo mEvent;
 		
 		private List<string> mEntities;
+
+		public EntityEventInfoImpl(Execution.EventInfo pEvent) { mEvent = pEvent; }
 		
 		public void dmu() {
 		}

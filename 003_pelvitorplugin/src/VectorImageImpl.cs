@@ -1,8 +1,10 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.ExceptionServices;
+using System.Text;
 using pelvitor.plugin;
 
 namespace pelvitor.plugin
@@ -16,6 +18,13 @@ namespace pelvitor.plugin
         private readonly vl mVectorRep;
         private int mWidth;
         private int mHeight;
+
+        public VectorImageImpl(vl pVectorRep, int pWidth, int pHeight)
+        {
+            mVectorRep = pVectorRep;
+            mWidth = pWidth;
+            mHeight = pHeight;
+        }
 
         private unsafe void ReleaseVectorRep()
         {
@@ -75,7 +84,26 @@ namespace pelvitor.plugin
             fileStream.Close();
         }
 
-        public virtual void Save(Stream pStream, Pelvitor.Plugin.VectorImageFormat pFormat) { throw new NotImplementedException(); }
+        // Writes the lines as SVG; the overrides put the default colour or width on every line.
+        public virtual void Save(Stream pStream, Pelvitor.Plugin.VectorImageFormat pFormat)
+        {
+            if (mVectorRep.lines == null)
+            {
+                throw new InvalidOperationException("The vector image is released.");
+            }
+            CultureInfo c = CultureInfo.InvariantCulture;
+            StreamWriter writer = new StreamWriter(pStream, new UTF8Encoding(false), 1024, true);
+            writer.WriteLine(string.Format(c, "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{0}\" height=\"{1}\">", mWidth, mHeight));
+            foreach (vl.Line line in mVectorRep.lines)
+            {
+                Color color = mOverrideLineColor ? mDefaultLineColor : line.color;
+                double width = mOverrideLineWidth ? mDefaultLineWidth : line.width;
+                writer.WriteLine(string.Format(c, "<line x1=\"{0}\" y1=\"{1}\" x2=\"{2}\" y2=\"{3}\" stroke=\"#{4:X2}{5:X2}{6:X2}\" stroke-width=\"{7}\"/>",
+                    line.x1, line.y1, line.x2, line.y2, color.R, color.G, color.B, width));
+            }
+            writer.WriteLine("</svg>");
+            writer.Flush();
+        }
 
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool d)
