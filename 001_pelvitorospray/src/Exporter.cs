@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
 
 using Pelvitor.Plugin;
 
@@ -919,15 +922,180 @@ namespace pelvitor.ospray
             return LightType.Point;
         }
 
-        private uint ExportScene() { throw new NotImplementedException(); }
+        private uint ExportScene()
+        {
+            /* Collect drawables */
+            var pMeshes = new List<MeshDrawable>();
+            var pPictures = new List<PictureDrawable>();
+            var pPolylines = new List<PolylineDrawable>();
+            this.CollectDrawables(this.mMain.GetGeometry().GetRootComponent(), new GeMatrix(), pMeshes, pPictures, pPolylines);
 
-        public void ExportCamera(ICamera pCamera) { throw new NotImplementedException(); }
+            /* Optimize and create meshes */
+            // Every worker walks the whole of mMeshes; each mesh is taken by the first worker
+            // that reaches it.
+            var pWorkers = new OptimizeMeshWorker[Environment.ProcessorCount];
+            var pThreads = new Thread[pWorkers.Length];
+            for (int i = 0; i < pWorkers.Length; i++)
+            {
+                pWorkers[i] = new OptimizeMeshWorker(this.mMeshOptimizer, this.mMeshes, this.mOSPRay, this);
+                pThreads[i] = new Thread(pWorkers[i].DoOptimize);
+                pThreads[i].Start();
+            }
+            foreach (var t in pThreads)
+            {
+                while (!t.Join(50))
+                {
+                    if (this.mAbortExport)
+                    {
+                        foreach (var w in pWorkers)
+                            w.DoAbort = true;
+                    }
+                }
+            }
 
-        private long ExportTexture(IImage pImage, bool pIsBumpMap) { throw new NotImplementedException(); }
+            if (this.mAbortExport)
+                return 0x80004004;
 
-        private long ExportTexture(String pFileName, bool pIsBumpMap) { throw new NotImplementedException(); }
+            /* Export drawables */
+            foreach (var x in pMeshes)
+                this.ExportMesh(x);
+            foreach (var x in pPictures)
+                this.ExportPicture(x);
+            foreach (var x in pPolylines)
+                this.ExportPolylines(x);
 
-        public static Light ConvertLight(ILight pLight, double pScaleFactor) { throw new NotImplementedException(); }
+            this.CreateMeshInstances();
+
+            return 0;
+        }
+
+        public void ExportCamera(ICamera pCamera)
+        {
+            GeVec3d tEye, tTarget, tUp;
+            pCamera.GetLookAt(out tEye, out tTarget, out tUp);
+
+            var tDir = tTarget - tEye;
+            var tDistance = tDir.Length();
+
+            var pParams = new CameraParams()
+            {
+                Type = pCamera.Projection == CameraProjection.Orthographic ? CameraType.Orthographic : CameraType.Perspective,
+                // Perspective: the vertical field of view in degrees. Orthographic: half the
+                // visible height (YMag), so the view shows 2 * Fov from bottom to top.
+                Fov = (float)(pCamera.Projection == CameraProjection.Orthographic ? pCamera.YMag : pCamera.Fov),
+                Distance = (float)tDistance,
+                DofEnabled = pCamera.DofEnabled,
+                DofDistance = (float)pCamera.DofDistance,
+                DofAperture = (float)pCamera.DofAperture,
+            };
+
+            var pDir = new Vector3f((float)(tDir.x / tDistance), (float)(tDir.y / tDistance), (float)(tDir.z / tDistance));
+            this.mOSPRay.SetCamera(OspRayModule.ToVector3f(tEye), pDir, OspRayModule.ToVector3f(tUp), pParams);
+        }
+
+        private long ExportTexture(IImage pImage, bool pIsBumpMap)
+        {
+            long tTexId;
+            if (!this.mTextureCache.TryGetValue(pImage, out tTexId))
+            {
+                using (var pBitmap = pImage.ToBitmap())
+                    tTexId = this.CreateTexture(pBitmap);
+                this.mTextureCache.Add(pImage, tTexId);
+            }
+            return tTexId;
+        }
+
+        private long ExportTexture(String pFileName, bool pIsBumpMap)
+        {
+            long tTexId;
+            if (!this.mTextureFileCache.TryGetValue(pFileName, out tTexId))
+            {
+                Bitmap pBitmap;
+                try
+                {
+                    pBitmap = new Bitmap(pFileName);
+                }
+                catch (Exception)
+                {
+                    // A missing or unreadable file gives no texture.
+                    pBitmap = null;
+                }
+
+                using (pBitmap)
+                    tTexId = this.CreateTexture(pBitmap);
+                this.mTextureFileCache.Add(pFileName, tTexId);
+            }
+            return tTexId;
+        }
+
+        /* Hands the bitmap's pixels to the renderer through a temporary RGBA file, rows top to bottom. */
+        private long CreateTexture(Bitmap pBitmap)
+        {
+            if (pBitmap == null)
+                return 0;
+
+            var tWidth = pBitmap.Width;
+            var tHeight = pBitmap.Height;
+            var pPixels = new byte[tWidth * tHeight * 4];
+            var pData = pBitmap.LockBits(new Rectangle(0, 0, tWidth, tHeight), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            for (int y = 0; y < tHeight; y++)
+                Marshal.Copy(pData.Scan0 + y * pData.Stride, pPixels, y * tWidth * 4, tWidth * 4);
+            pBitmap.UnlockBits(pData);
+
+            // Format32bppArgb lies in memory as B, G, R, A.
+            for (int i = 0; i < pPixels.Length; i += 4)
+            {
+                var b = pPixels[i];
+                pPixels[i] = pPixels[i + 2];
+                pPixels[i + 2] = b;
+            }
+
+            var pImage = new ImageBuffer()
+            {
+                Width = (uint)tWidth,
+                Height = (uint)tHeight,
+                Format = PixelFormat.RGBA,
+                Name = Path.GetTempFileName(),
+            };
+            File.WriteAllBytes(pImage.Name, pPixels);
+            try
+            {
+                return this.mOSPRay.CreateTexture(pImage);
+            }
+            finally
+            {
+                File.Delete(pImage.Name);
+            }
+        }
+
+        public static Light ConvertLight(ILight pLight, double pScaleFactor)
+        {
+            // Switched-off lights are not exported.
+            if (!pLight.On)
+                return null;
+
+            var x = new Light()
+            {
+                Type = ConvertLightType(pLight.Type),
+                Name = pLight.Name,
+            };
+
+            x.Color = pLight.Color.ToVector3f();
+            x.Intensity = (float)pLight.Intensity;
+
+            var tPos = pLight.Position;
+            x.Position = new Vector3f
+            {
+                x = (float)(tPos.x * pScaleFactor),
+                y = (float)(tPos.y * pScaleFactor),
+                z = (float)(tPos.z * pScaleFactor),
+            };
+            x.Direction = OspRayModule.ToVector3f(pLight.Direction);
+            x.OpeningAngle = (float)pLight.OpeningAngle;
+            x.PenumbraAngle = (float)pLight.PenumbraAngle;
+
+            return x;
+        }
 
         /* Private members */
         private IOSPRay mOSPRay;

@@ -62,7 +62,12 @@ namespace pelvitor.ospray
 					
 					// A null result leaves data.Id untouched, so that mesh gets no OSPRay mesh.
 					if (optimized != null) {
-						long materialId = mExporter.ExportMeshMaterial(data.RawMesh.geMesh);
+						long materialId;
+						// The exporter's material and texture caches are plain dictionaries: one worker
+						// at a time.
+						lock (mExporter) {
+							materialId = mExporter.ExportMeshMaterial(data.RawMesh.geMesh);
+						}
 						
 						float[] textureCoords = null;
 						// Texture coordinates are passed only for textured meshes; otherwise null
