@@ -204,9 +204,78 @@ namespace pelvitor.ospray
             }
         }
 
-        IOSPRay StartOSPRayProcess(bool pDebug) { throw new NotImplementedException(); }
+        // Starts the render process from the plug-in's folder on a free loopback port and connects to it; null if it
+        // does not answer.
+        IOSPRay StartOSPRayProcess(bool pDebug)
+        {
+            var tListener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            tListener.Start();
+            int tPort = ((System.Net.IPEndPoint)tListener.LocalEndpoint).Port;
+            tListener.Stop();
 
-        public void ExitOSPRayProcess() { throw new NotImplementedException(); }
+            // The process ends when its input closes, so it ends with this process however this one ends.
+            mOspProcess = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(System.IO.Path.Combine(GetPluginPath(), "OSPRayRenderer.exe"), tPort.ToString())
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+            });
+
+            var tBinding = new System.ServiceModel.NetTcpBinding(System.ServiceModel.SecurityMode.None)
+            {
+                MaxReceivedMessageSize = int.MaxValue,
+                MaxBufferSize = int.MaxValue,
+                ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max,
+            };
+            var tAddress = new System.ServiceModel.EndpointAddress("net.tcp://localhost:" + tPort + "/ospray");
+
+            // The process needs a moment before it listens: try until it answers, it ends or 30 seconds pass.
+            for (int i = 0; i < 300 && !mOspProcess.HasExited; i++)
+            {
+                IOSPRay tOSPRay = null;
+                try
+                {
+                    tOSPRay = System.ServiceModel.DuplexChannelFactory<IOSPRay>.CreateChannel(new OSPRayCallback(this), tBinding, tAddress);
+                    if (tOSPRay.Ping())
+                        return tOSPRay;
+                }
+                catch (Exception)
+                {
+                    // Not listening yet: Mono refuses with a SocketException, .NET with an EndpointNotFoundException.
+                }
+                if (tOSPRay != null)
+                    ((System.ServiceModel.ICommunicationObject)tOSPRay).Abort();
+                System.Threading.Thread.Sleep(100);
+            }
+            ExitOSPRayProcess();
+            return null;
+        }
+
+        // Asks the render process to exit and ends it if it does not.
+        public void ExitOSPRayProcess()
+        {
+            if (mOSPRay != null)
+            {
+                // A call to a process that is gone waits a minute for its timeout, so only a running one is asked;
+                // one that hangs or ends meanwhile is ended below.
+                try
+                {
+                    if (mOspProcess != null && !mOspProcess.HasExited)
+                        mOSPRay.Exit();
+                }
+                catch (Exception)
+                {
+                }
+                // Close waits a minute on a process that is gone; Abort does not wait.
+                ((System.ServiceModel.ICommunicationObject)mOSPRay).Abort();
+                mOSPRay = null;
+            }
+            if (mOspProcess != null)
+            {
+                if (!mOspProcess.WaitForExit(5000))
+                    mOspProcess.Kill();
+                mOspProcess = null;
+            }
+        }
 
         void SaveImage() { throw new NotImplementedException(); }
 
