@@ -246,7 +246,10 @@ namespace pelvitor.ospray
                     ((System.ServiceModel.ICommunicationObject)tOSPRay).Abort();
                 System.Threading.Thread.Sleep(100);
             }
-            ExitOSPRayProcess();
+            // Ended, so that a later start is not refused as a second process.
+            if (!mOspProcess.HasExited)
+                mOspProcess.Kill();
+            mOspProcess = null;
             return null;
         }
 
