@@ -14,7 +14,7 @@ namespace OSPRayRenderer
     // Command line: <port>. Serves net.tcp://localhost:<port>/ospray until Exit is called or its stdin closes
     // (the parent holds the other end, so that happens when the parent ends, however it ends).
     // Renders in four passes (rows y % 4 == pass), each in every material's diffuse colour, alpha 0 where nothing is hit.
-    // Camera: Fov is the vertical field of view in degrees; an orthographic camera shows Distance world units high.
+    // Camera: Fov is the vertical field of view in degrees; for an orthographic camera it is half the visible height.
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     class Program : IOSPRay
     {
@@ -192,7 +192,7 @@ namespace OSPRayRenderer
                 f.Right = Normalize(Cross(f.Forward, mUp));
                 f.Up = Cross(f.Right, f.Forward);
                 f.Ortho = mCamera.Type == CameraType.Orthographic;
-                f.Scale = f.Ortho ? mCamera.Distance / 2 : (float)Math.Tan(mCamera.Fov * Math.PI / 360);
+                f.Scale = f.Ortho ? mCamera.Fov : (float)Math.Tan(mCamera.Fov * Math.PI / 360);
                 mFrame = f;
                 mProgress = 0;
                 mStop = mPaused = false;
