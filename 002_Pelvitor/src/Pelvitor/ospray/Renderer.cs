@@ -13,6 +13,29 @@ namespace pelvitor.ospray {
             mMain = pMain;
             mCamera = new Camera();
             mProperties = new List<IProperty>();
+            // The settings by key, in the order the settings window shows them.
+            mProperties.Add(new Property("ospray:Basic:Priority", "Low priority"));
+            mProperties.Add(new Property("ospray:Basic:StoppingCondition", "Quality", "Preview", "Medium", "High", "Unlimited"));
+            mProperties.Add(new Property("ospray:Bg:Type", "Background", "Color", "Transparent", "Panorama"));
+            mProperties.Add(new Property("ospray:Bg:Color", "Background colour"));
+            mProperties.Add(new Property("ospray:Bg:Pano", "Panorama file"));
+            mProperties.Add(new Property("ospray:Light:HDRI:Enabled", "HDRI light"));
+            mProperties.Add(new Property("ospray:Light:HDRI:File", "HDRI file"));
+            mProperties.Add(new Property("ospray:Light:HDRI:Power", "HDRI power"));
+            mProperties.Add(new Property("ospray:SunEnabled", "Sun"));
+            mProperties.Add(new Property("ospray:SunColor", "Sun colour"));
+            mProperties.Add(new Property("ospray:SunPower", "Sun power"));
+            mProperties.Add(new Property("ospray:Azimuth", "Sun azimuth"));
+            mProperties.Add(new Property("ospray:Altitude", "Sun altitude"));
+            mProperties.Add(new Property("ospray:Basic:RayDepth", "Ray depth"));
+            mProperties.Add(new Property("ospray:Output:HDR", "HDR output"));
+            mProperties.Add(new Property("ospray:TM:Method", "Tone mapping", "Simple", "Drago", "Reinhard"));
+            mProperties.Add(new Property("ospray:TM:DragoGamma", "Drago gamma"));
+            mProperties.Add(new Property("ospray:TM:DragoExposure", "Drago exposure"));
+            mProperties.Add(new Property("ospray:TM:ReinhardIntensity", "Reinhard intensity"));
+            mProperties.Add(new Property("ospray:TM:ReinhardContrast", "Reinhard contrast"));
+            mProperties.Add(new Property("ospray:Lines:Enabled", "Render lines"));
+            mProperties.Add(new Property("ospray:Lines:WidthFactor", "Line width factor"));
 
             ResetSettings();
         }
@@ -966,6 +989,10 @@ namespace pelvitor.ospray {
 
         internal Exporter GetExporter() {
             return mExporter;
+        }
+
+        public List<IProperty> GetProperties() {
+            return mProperties;
         }
 
         private ProcessPriorityClass GetProcessPriority() {
