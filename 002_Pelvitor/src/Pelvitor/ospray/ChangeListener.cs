@@ -7,8 +7,26 @@ namespace pelvitor.ospray
 	/// </summary>
 	class ChangeListener : IChangeListener
 	{
-		public void CameraChanged() { throw new System.NotImplementedException(); }
-		public void LightsChanged() { throw new System.NotImplementedException(); }
-		public void MaterialChanged(string pName) { throw new System.NotImplementedException(); }
+		public ChangeListener(RenderInView pRenderInView)
+		{
+			mRenderInView = pRenderInView;
+		}
+
+		public void CameraChanged()
+		{
+			mRenderInView.cameraChanged();
+		}
+
+		public void LightsChanged()
+		{
+			mRenderInView.lightParameterChanged();
+		}
+
+		public void MaterialChanged(string pName)
+		{
+			mRenderInView.MaterialChanged(pName);
+		}
+
+		private RenderInView mRenderInView;
 	}
 }

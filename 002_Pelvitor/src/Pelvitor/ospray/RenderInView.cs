@@ -67,6 +67,16 @@ namespace pelvitor.ospray
 		public virtual void SetFramebuffer(Byte[] pBuffer, Int32 pWidth, Int32 pHeight, Pelvitor.Plugin.PixelFormat pFormat)
 		{
 			mFramebuffer = pBuffer;
+			// A null buffer comes at cleanup; the latest image stays for SaveImage.
+			if (pBuffer != null) {
+				mLatestImageData = pBuffer;
+				mLatestImageWidth = pWidth;
+				mLatestImageHeight = pHeight;
+				// No overlay before the start has put it on the view or after rendering stopped.
+				if (mRenderOverlay != null) {
+					mRenderOverlay.SetImage(pBuffer, pWidth, pHeight, pFormat);
+				}
+			}
 		}
 
 		public virtual void FinishedRendering([MarshalAs(UnmanagedType.U1)] Boolean pError)
@@ -146,9 +156,54 @@ namespace pelvitor.ospray
 			return mLatestImageHeight;
 		}
 		
-		public void startRenderingInView() { throw new NotImplementedException(); }
+		public void startRenderingInView()
+		{
+			// Only one render at a time, in view or final.
+			if (mRenderer.GetExporter() != null)
+				return;
+			IView view = mMain.GetViews().getView(mMain.GetViews().SelectedView);
+			mRenderer.Callback = this;
+			mRenderer.StartRenderingInteractive(view.Width, view.Height, true);
+			// On failure the renderer has told the user and cleaned up; nothing is put on the view.
+			if (mRenderer.GetExporter() == null)
+				return;
+			// The renderer starts from its own camera, the one of final renders: the view's is shown.
+			mRenderer.GetExporter().UpdateViewCamera();
+			mActiveView = view;
+			mRenderOverlay = view.AddRenderOverlay();
+			mChangeListener = new ChangeListener(this);
+			mMain.GetApp().AddChangeListener(mChangeListener);
+			// commitChanges stops this timer itself; the lock timer fires once per countdown.
+			mCommitChangesTimer = new System.Timers.Timer(500);
+			mCommitChangesTimer.Elapsed += OnCommitChangesTimer;
+			mLockCameraTimer = new System.Timers.Timer(2000);
+			mLockCameraTimer.AutoReset = false;
+			mLockCameraTimer.Elapsed += OnLockCameraTimer;
+		}
 
-		private void cleanUpRendering() { throw new NotImplementedException(); }
+		public void cameraChanged()
+		{
+			// Image updates pause while the camera moves; each change restarts the countdown, so
+			// the render restarts once, from the view where the camera came to rest.
+			mRenderer.StopRenderUpdates();
+			mCommitChangesTimer.Stop();
+			mCommitChangesTimer.Start();
+		}
+
+		private void cleanUpRendering()
+		{
+			// Also reached with nothing started (a stop without a start) and again after the
+			// renderer reported an error; the start's items are set together, so one check does.
+			if (mRenderOverlay == null)
+				return;
+			mCommitChangesTimer.Dispose();
+			mLockCameraTimer.Dispose();
+			mActiveView.RemoveRenderOverlay(mRenderOverlay);
+			mRenderOverlay = null;
+			mMain.GetApp().RemoveChangeListener(mChangeListener);
+			mChangeListener = null;
+			mActiveView = null;
+		}
 
 		private void lockCamera(Object pState)
 		{

@@ -259,6 +259,10 @@ namespace pelvitor.ospray {
                 exp.AbortExport();
 
             mFinishRendering = true;
+            // Rendering in view (the one with the image update timer) has no render loop to see
+            // the flag, so it stops here.
+            if (mImageUpdateTimer != null)
+                FinishRenderingImpl();
         }
 
         // get a certain property value
