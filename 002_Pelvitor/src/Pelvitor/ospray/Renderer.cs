@@ -1049,13 +1049,129 @@ namespace pelvitor.ospray {
             return 0.0f;
         }
 
-        private void UpdateImage(object pState) { throw new NotImplementedException(); }
+        private unsafe void UpdateImage(object pState) {
+            IOSPRay ospray = GetOSPRay();
+            if (ospray == null)
+                return;
 
-        private ChoicePropertyValue GetChoicePropValue(QualityStoppingCondition pValue) { throw new NotImplementedException(); }
+            ImageBuffer image = ospray.GetRenderImage();
+            if (image == null)
+                return;
 
-        private ChoicePropertyValue GetChoicePropValue(BackgroundType pValue) { throw new NotImplementedException(); }
+            // The file holds RGBA32F pixels, straight colour, rows top to bottom.
+            uint width = image.Width;
+            uint height = image.Height;
+            float[] pixels = new float[width * height * 4];
+            Buffer.BlockCopy(System.IO.File.ReadAllBytes(image.Name), 0, pixels, 0, pixels.Length * 4);
 
-        private ChoicePropertyValue GetChoicePropValue(ToneMappingOperator pValue) { throw new NotImplementedException(); }
+            BackgroundType bgType = mBGType;
+            // The panorama is scaled to the image once; the setters and cleanup drop it.
+            if (bgType == BackgroundType.Panorama && mBackgroundImage == null && System.IO.File.Exists(mBGPanoImgFile)) {
+                RenderBuffer pano = new RenderBuffer(width, height);
+                using (Bitmap file = new Bitmap(mBGPanoImgFile))
+                using (Bitmap scaled = new Bitmap(file, (int)width, (int)height)) {
+                    System.Drawing.Imaging.BitmapData bits = scaled.LockBits(new Rectangle(0, 0, (int)width, (int)height),
+                        System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    float[] data = pano.Data;
+                    for (int y = 0, j = 0; y < height; y++) {
+                        byte* row = (byte*)bits.Scan0 + y * bits.Stride;
+                        for (int x = 0; x < width; x++, j += 3) {
+                            data[j] = row[x * 4 + 2] / 255f;
+                            data[j + 1] = row[x * 4 + 1] / 255f;
+                            data[j + 2] = row[x * 4] / 255f;
+                        }
+                    }
+                    scaled.UnlockBits(bits);
+                }
+                mBackgroundImage = pano;
+            }
+
+            // Colour and panorama backgrounds are blended in and make the image opaque; a
+            // transparent background keeps the alpha. A panorama without a picture falls back to
+            // the colour.
+            if (bgType != BackgroundType.Transparent) {
+                RenderBuffer background = (bgType == BackgroundType.Panorama) ? mBackgroundImage : null;
+                float bgR = mBGColor.R / 255f;
+                float bgG = mBGColor.G / 255f;
+                float bgB = mBGColor.B / 255f;
+                for (int i = 0, j = 0; i < pixels.Length; i += 4, j += 3) {
+                    if (background != null) {
+                        bgR = background.Data[j];
+                        bgG = background.Data[j + 1];
+                        bgB = background.Data[j + 2];
+                    }
+                    float a = pixels[i + 3];
+                    pixels[i] = pixels[i] * a + bgR * (1 - a);
+                    pixels[i + 1] = pixels[i + 1] * a + bgG * (1 - a);
+                    pixels[i + 2] = pixels[i + 2] * a + bgB * (1 - a);
+                    pixels[i + 3] = 1;
+                }
+            }
+
+            if (!mTMEnabled) {
+                // HDR output: the floats go to the host as they are.
+                UpdateFramebuffer(width, height, Pelvitor.Plugin.PixelFormat.RgbaFloat);
+                Buffer.BlockCopy(pixels, 0, mImageBuffer, 0, pixels.Length * 4);
+                return;
+            }
+
+            ToneMappingOperator tmType = mTMType;
+            if (tmType == ToneMappingOperator.Clamp) {
+                UpdateFramebuffer(width, height, Pelvitor.Plugin.PixelFormat.Rgba8);
+                byte[] buffer = mImageBuffer;
+                for (int i = 0; i < pixels.Length; i++)
+                    buffer[i] = ClampToByte(pixels[i]);
+                return;
+            }
+
+            fixed (float* data = pixels) {
+                // FreeImage gives 24-bit BGR rows padded to 4 bytes, in the order they were
+                // copied in; the alpha comes from the composited image.
+                byte* bits = (byte*)((tmType == ToneMappingOperator.Drago03)
+                    ? OspRayModule.ToneMapDrago(data, width, height, mTMDragoGamma, mTMDragoExposure)
+                    : OspRayModule.ToneMapReinhard(data, width, height, mTMReinhardIntensity, mTMReinhardContrast));
+                if (bits == null)
+                    return;
+
+                UpdateFramebuffer(width, height, Pelvitor.Plugin.PixelFormat.Rgba8);
+                byte[] buffer = mImageBuffer;
+                uint pitch = (width * 3 + 3) & ~3u;
+                for (int y = 0, i = 0; y < height; y++) {
+                    byte* row = bits + y * pitch;
+                    for (int x = 0; x < width; x++, i += 4) {
+                        buffer[i] = row[x * 3 + 2];
+                        buffer[i + 1] = row[x * 3 + 1];
+                        buffer[i + 2] = row[x * 3];
+                        buffer[i + 3] = ClampToByte(pixels[i + 3]);
+                    }
+                }
+            }
+        }
+
+        private static byte ClampToByte(float pValue) {
+            return (byte)(Math.Min(Math.Max(pValue, 0f), 1f) * 255f + 0.5f);
+        }
+
+        // The keys are the names SetPropertyValue reads back: Preview, Medium, High, Unlimited.
+        private ChoicePropertyValue GetChoicePropValue(QualityStoppingCondition pValue) {
+            return new ChoicePropertyValue(pValue.ToString());
+        }
+
+        // Color, Transparent, Panorama.
+        private ChoicePropertyValue GetChoicePropValue(BackgroundType pValue) {
+            return new ChoicePropertyValue(pValue.ToString());
+        }
+
+        private ChoicePropertyValue GetChoicePropValue(ToneMappingOperator pValue) {
+            switch (pValue) {
+                case ToneMappingOperator.Clamp:
+                    return new ChoicePropertyValue("Simple");
+                case ToneMappingOperator.Drago03:
+                    return new ChoicePropertyValue("Drago");
+            }
+
+            return new ChoicePropertyValue("Reinhard");
+        }
 
         /// <summary>
         /// Milliseconds between interactive image refreshes.
