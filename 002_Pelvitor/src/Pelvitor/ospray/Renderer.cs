@@ -96,7 +96,9 @@ namespace pelvitor.ospray {
                     }
                 }
             }
-            catch (CommunicationException e) {
+            // Under Mono a call to a render process that is gone throws TimeoutException or
+            // IOException instead of a CommunicationException.
+            catch (Exception e) when (e is CommunicationException || e is TimeoutException || e is System.IO.IOException) {
                 Console.WriteLine("catched communication error in StartRendering");
                 Console.WriteLine(e.ToString());
                 CleanUpRendering();
