@@ -585,6 +585,10 @@ namespace pelvitor.ospray {
             return mImageBuffer;
         }
 
+        public RenderSettings GetRenderSettings() {
+            return mRenderSettings;
+        }
+
         public bool LowPriority {
             get {
                 return mLowPriority;
