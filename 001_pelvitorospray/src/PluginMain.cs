@@ -1,4 +1,7 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Windows.Forms;
 using Pelvitor.Plugin;
 
 namespace pelvitor.ospray
@@ -208,9 +211,70 @@ namespace pelvitor.ospray
 
         public void ExitOSPRayProcess() { throw new NotImplementedException(); }
 
-        void SaveImage() { throw new NotImplementedException(); }
+        void SaveImage()
+        {
+            try
+            {
+                using (var dialog = new SaveFileDialog())
+                {
+                    dialog.Filter = "PNG image (*.png)|*.png";
+                    if (dialog.ShowDialog(GetApp().GetMainWindow()) == DialogResult.OK)
+                        SaveImage(dialog.FileName);
+                }
+            }
+            catch (Exception e)
+            {
+                HandleError(e);
+            }
+        }
 
-        void ExportJob() { throw new NotImplementedException(); }
+        /// <summary>
+        /// Writes the image last shown in the view to a PNG file. Before the first image nothing
+        /// is written.
+        /// </summary>
+        public void SaveImage(string pFileName)
+        {
+            byte[] data = mRenderInView.GetLatestImageData();
+            if (data == null)
+                return;
+
+            int width = mRenderInView.GetLatestImageWidth();
+            int height = mRenderInView.GetLatestImageHeight();
+            // The view's image holds R,G,B,A bytes, rows top to bottom; the bitmap holds B,G,R,A.
+            var bgra = new byte[width * height * 4];
+            for (int i = 0; i < bgra.Length; i += 4)
+            {
+                bgra[i] = data[i + 2];
+                bgra[i + 1] = data[i + 1];
+                bgra[i + 2] = data[i];
+                bgra[i + 3] = data[i + 3];
+            }
+
+            using (var bitmap = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+            {
+                BitmapData bits = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
+                System.Runtime.InteropServices.Marshal.Copy(bgra, 0, bits.Scan0, bgra.Length);
+                bitmap.UnlockBits(bits);
+                bitmap.Save(pFileName, ImageFormat.Png);
+            }
+        }
+
+        void ExportJob()
+        {
+            try
+            {
+                using (var dialog = new SaveFileDialog())
+                {
+                    dialog.Filter = "OSPRay job (*.json)|*.json";
+                    if (dialog.ShowDialog(GetApp().GetMainWindow()) == DialogResult.OK)
+                        new JobExporter(this).Export(dialog.FileName);
+                }
+            }
+            catch (Exception e)
+            {
+                HandleError(e);
+            }
+        }
 
         private string mPluginPath;
         private IOSPRay mOSPRay;
