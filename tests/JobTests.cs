@@ -49,6 +49,7 @@ public class JobTests
         // Left out: the camera base layer, and a mesh the optimizer rejects (under three vertices).
         host.Root.Instances.Add(new GeComponentInstance { Layer = "72_BRAMETRA_BASE_CAMERA", Component = child });
         host.Root.Meshes.Add(new GeMesh { Vertices = new[] { new GeVec3f(0, 0, 0) } });
+        host.Lights.Add(new FakeLight { Type = Pelvitor.Plugin.LightType.ltCone, Position = new GeVec3d(1000, 0, 0) });
         var plugin = host.Plugin();
         plugin.GetRenderer().SunEnabled = true;
         var file = TempFile();
@@ -62,8 +63,10 @@ public class JobTests
         Assert.Equal(new[] { 0f, 5, 0 }, job["camera"]["direction"].ToObject<float[]>());
         Assert.Equal(32, (int)job["renderer"]["width"]);
         Assert.Equal(6, (int)job["renderer"]["pathtracingDepth"]);
-        Assert.Equal(new[] { "ambient", "distant" }, job["lights"].Select(l => (string)l["type"]));
+        Assert.Equal(new[] { "ambient", "distant", "spot" }, job["lights"].Select(l => (string)l["type"]));
         Assert.Equal(0.5f, (float)job["lights"][0]["intensity"]);
+        // Scene lights in metres: the document is in millimetres.
+        Assert.Equal(new[] { 1f, 0, 0 }, job["lights"][2]["position"].ToObject<float[]>());
         Assert.Equal(new[] { 1f, 0, 0 }, job["materials"][0]["diffuseColor"].ToObject<float[]>());
         // One mesh, placed twice: at the root and through the instance.
         Assert.Single(job["meshes"]);
