@@ -614,6 +614,10 @@ namespace pelvitor.ospray {
             return mImageBuffer;
         }
 
+        public RenderSettings GetRenderSettings() {
+            return mRenderSettings;
+        }
+
         public bool LowPriority {
             get {
                 return mLowPriority;
