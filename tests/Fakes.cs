@@ -110,7 +110,6 @@ class RecordingOSPRay : IOSPRay
     public readonly Dictionary<long, object> Created = new Dictionary<long, object>();
     public long[] InstanceMeshes, InstanceMaterials;
     public float[][] InstanceTransforms;
-    public float Progress;
     public ImageBuffer Image;
     long mNextId = 1;
 
@@ -142,6 +141,6 @@ class RecordingOSPRay : IOSPRay
     public void ContinueRendering() { Calls.Add("ContinueRendering"); }
     public void StopRendering() { Calls.Add("StopRendering"); }
     public ImageBuffer GetRenderImage() { return Image; }
-    public float GetRenderProgress() { return Progress; }
+    public float GetRenderProgress() { return 0; }
     public void SaveCurrentImage(string pName) { Calls.Add("SaveCurrentImage " + pName); }
 }
