@@ -1,4 +1,7 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Windows.Forms;
 using Pelvitor.Plugin;
 
 namespace pelvitor.ospray
@@ -204,13 +207,146 @@ namespace pelvitor.ospray
             }
         }
 
-        IOSPRay StartOSPRayProcess(bool pDebug) { throw new NotImplementedException(); }
+        // Starts the render process from the plug-in's folder on a free loopback port and connects to it; null if it
+        // does not answer.
+        IOSPRay StartOSPRayProcess(bool pDebug)
+        {
+            var tListener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            tListener.Start();
+            int tPort = ((System.Net.IPEndPoint)tListener.LocalEndpoint).Port;
+            tListener.Stop();
 
-        public void ExitOSPRayProcess() { throw new NotImplementedException(); }
+            // The process ends when its input closes, so it ends with this process however this one ends.
+            mOspProcess = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(System.IO.Path.Combine(GetPluginPath(), "OSPRayRenderer.exe"), tPort.ToString())
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+            });
 
-        void SaveImage() { throw new NotImplementedException(); }
+            var tBinding = new System.ServiceModel.NetTcpBinding(System.ServiceModel.SecurityMode.None)
+            {
+                MaxReceivedMessageSize = int.MaxValue,
+                MaxBufferSize = int.MaxValue,
+                ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max,
+            };
+            var tAddress = new System.ServiceModel.EndpointAddress("net.tcp://localhost:" + tPort + "/ospray");
 
-        void ExportJob() { throw new NotImplementedException(); }
+            // The process needs a moment before it listens: try until it answers, it ends or 30 seconds pass.
+            for (int i = 0; i < 300 && !mOspProcess.HasExited; i++)
+            {
+                IOSPRay tOSPRay = null;
+                try
+                {
+                    tOSPRay = System.ServiceModel.DuplexChannelFactory<IOSPRay>.CreateChannel(new OSPRayCallback(this), tBinding, tAddress);
+                    if (tOSPRay.Ping())
+                        return tOSPRay;
+                }
+                catch (Exception)
+                {
+                    // Not listening yet: Mono refuses with a SocketException, .NET with an EndpointNotFoundException.
+                }
+                if (tOSPRay != null)
+                    ((System.ServiceModel.ICommunicationObject)tOSPRay).Abort();
+                System.Threading.Thread.Sleep(100);
+            }
+            // Ended, so that a later start is not refused as a second process.
+            if (!mOspProcess.HasExited)
+                mOspProcess.Kill();
+            mOspProcess = null;
+            return null;
+        }
+
+        // Asks the render process to exit and ends it if it does not.
+        public void ExitOSPRayProcess()
+        {
+            if (mOSPRay != null)
+            {
+                // A call to a process that is gone waits a minute for its timeout, so only a running one is asked;
+                // one that hangs or ends meanwhile is ended below.
+                try
+                {
+                    if (mOspProcess != null && !mOspProcess.HasExited)
+                        mOSPRay.Exit();
+                }
+                catch (Exception)
+                {
+                }
+                // Close waits a minute on a process that is gone; Abort does not wait.
+                ((System.ServiceModel.ICommunicationObject)mOSPRay).Abort();
+                mOSPRay = null;
+            }
+            if (mOspProcess != null)
+            {
+                if (!mOspProcess.WaitForExit(5000))
+                    mOspProcess.Kill();
+                mOspProcess = null;
+            }
+        }
+
+        void SaveImage()
+        {
+            try
+            {
+                using (var dialog = new SaveFileDialog())
+                {
+                    dialog.Filter = "PNG image (*.png)|*.png";
+                    if (dialog.ShowDialog(GetApp().GetMainWindow()) == DialogResult.OK)
+                        SaveImage(dialog.FileName);
+                }
+            }
+            catch (Exception e)
+            {
+                HandleError(e);
+            }
+        }
+
+        /// <summary>
+        /// Writes the image last shown in the view to a PNG file. Before the first image nothing
+        /// is written.
+        /// </summary>
+        public void SaveImage(string pFileName)
+        {
+            byte[] data = mRenderInView.GetLatestImageData();
+            if (data == null)
+                return;
+
+            int width = mRenderInView.GetLatestImageWidth();
+            int height = mRenderInView.GetLatestImageHeight();
+            // The view's image holds R,G,B,A bytes, rows top to bottom; the bitmap holds B,G,R,A.
+            var bgra = new byte[width * height * 4];
+            for (int i = 0; i < bgra.Length; i += 4)
+            {
+                bgra[i] = data[i + 2];
+                bgra[i + 1] = data[i + 1];
+                bgra[i + 2] = data[i];
+                bgra[i + 3] = data[i + 3];
+            }
+
+            using (var bitmap = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+            {
+                BitmapData bits = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
+                System.Runtime.InteropServices.Marshal.Copy(bgra, 0, bits.Scan0, bgra.Length);
+                bitmap.UnlockBits(bits);
+                bitmap.Save(pFileName, ImageFormat.Png);
+            }
+        }
+
+        void ExportJob()
+        {
+            try
+            {
+                using (var dialog = new SaveFileDialog())
+                {
+                    dialog.Filter = "OSPRay job (*.json)|*.json";
+                    if (dialog.ShowDialog(GetApp().GetMainWindow()) == DialogResult.OK)
+                        new JobExporter(this).Export(dialog.FileName);
+                }
+            }
+            catch (Exception e)
+            {
+                HandleError(e);
+            }
+        }
 
         private string mPluginPath;
         private IOSPRay mOSPRay;
