@@ -73,7 +73,7 @@ namespace PelvitorHost
 			static unsafe IImage LoadImage(string pFileName)
 			{
 				using (var bitmap = new Bitmap(pFileName))
-					return null; // until branch bridge brings ImageImpl(bc*), bc.Wrap and osg.Image.FromBitmap
+					return new pelvitor.plugin.ImageImpl(bc.Wrap(osg.Image.FromBitmap(bitmap)));
 			}
 		}
 	}
