@@ -20,6 +20,7 @@ namespace PelvitorHost
 		private byte[] mFramebuffer;
 		private int mFramebufferWidth, mFramebufferHeight;
 		private Pelvitor.Plugin.PixelFormat mFramebufferFormat;
+		private Bitmap mRenderImage;
 
 		// Command line: the scene file, then items run in order once the window is shown.
 		[STAThread]
@@ -110,7 +111,10 @@ namespace PelvitorHost
 			renderer.Camera.CopyFrom(mHost.View.Camera);
 			renderer.Callback = this;
 			mStatus.Text = "Rendering " + pWidth + "x" + pHeight;
-			new Thread(() => renderer.StartRendering(pWidth, pHeight)) { IsBackground = true }.Start();
+			new Thread(() => {
+				renderer.StartRendering(pWidth, pHeight);
+				OnUI(() => mStatus.Text = "Render ended");
+			}) { IsBackground = true }.Start();
 		}
 
 		private void OnUI(Action pAction) { mHost.UIContext.Post(s => pAction(), null); }
@@ -122,15 +126,24 @@ namespace PelvitorHost
 				mFramebufferWidth = pWidth;
 				mFramebufferHeight = pHeight;
 				mFramebufferFormat = pFormat;
-				mViewPanel.Invalidate();
+				ShowFramebuffer();
 			});
+		}
+
+		// The view keeps a copy of the framebuffer: the renderer lets go of it at its end.
+		private void ShowFramebuffer()
+		{
+			if (mFramebuffer != null) {
+				mRenderImage?.Dispose();
+				mRenderImage = HostView.ToBitmap(mFramebuffer, mFramebufferWidth, mFramebufferHeight, mFramebufferFormat);
+			}
+			mViewPanel.Invalidate();
 		}
 
 		public void FinishedRendering(bool pError)
 		{
 			OnUI(() => {
 				mStatus.Text = pError ? "Render failed" : "Render finished";
-				mViewPanel.Invalidate();
 			});
 		}
 
@@ -148,7 +161,7 @@ namespace PelvitorHost
 		{
 			OnUI(() => {
 				mProgress.Value = Math.Min(pStep, mProgress.Maximum);
-				mViewPanel.Invalidate();
+				ShowFramebuffer();
 			});
 		}
 
@@ -160,9 +173,8 @@ namespace PelvitorHost
 			if (view.HasOverlay && view.OverlayData != null)
 				using (var bitmap = HostView.ToBitmap(view.OverlayData, view.OverlayWidth, view.OverlayHeight, view.OverlayFormat))
 					pGraphics.DrawImageUnscaled(bitmap, 0, 0);
-			else if (mFramebuffer != null)
-				using (var bitmap = HostView.ToBitmap(mFramebuffer, mFramebufferWidth, mFramebufferHeight, mFramebufferFormat))
-					pGraphics.DrawImageUnscaled(bitmap, 0, 0);
+			else if (mRenderImage != null)
+				pGraphics.DrawImageUnscaled(mRenderImage, 0, 0);
 			else
 				DrawComponent(pGraphics, mHost.Scene.Root, new GeMatrix());
 		}
