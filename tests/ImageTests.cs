@@ -3,7 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Pelvitor.Plugin;
 using pelvitor.ospray;
 using Xunit;
@@ -15,6 +17,7 @@ class TestCallback : IRenderCallback
     public Pelvitor.Plugin.PixelFormat Format;
     public List<int> Progress = new List<int>();
     public bool? Error;
+    public ManualResetEvent Started = new ManualResetEvent(false);
 
     public void SetFramebuffer(byte[] pBuffer, int pWidth, int pHeight, Pelvitor.Plugin.PixelFormat pFormat)
     {
@@ -22,7 +25,7 @@ class TestCallback : IRenderCallback
         Buffer = pBuffer; Width = pWidth; Height = pHeight; Format = pFormat; Frames++;
     }
     public void FinishedRendering(bool pError) { Error = pError; }
-    public void StartRenderTask(int pNumSteps, int pTask, int pTaskCount) { }
+    public void StartRenderTask(int pNumSteps, int pTask, int pTaskCount) { Started.Set(); }
     public void UpdateTaskProgress(int pStep) { lock (Progress) Progress.Add(pStep); }
 }
 
@@ -138,5 +141,98 @@ public class ImageTests
         var r = new FakeHost().Plugin().GetRenderer();
         r.SetPropertyValue(pKey, new ChoicePropertyValue(pChoice));
         Assert.Equal(pChoice, ((ChoicePropertyValue)r.GetPropertyValue(pKey)).Key);
+    }
+
+    // A red square in the middle of the host's view camera, rendered through the render process;
+    // pCopies ten times its size behind it make the render take a while.
+    static Renderer FinalRenderer(TestCallback pCb, out PluginMain pPlugin, int pCopies = 0)
+    {
+        var host = new FakeHost();
+        GeVec3f a = new GeVec3f(-1, 0, -1), b = new GeVec3f(1, 0, -1), c = new GeVec3f(1, 0, 1), d = new GeVec3f(-1, 0, 1);
+        var square = new GeMesh { Vertices = new[] { a, b, c, a, c, d }, Color = Color.Red };
+        host.Root.Meshes.Add(square);
+        var copy = new GeComponent { Meshes = { square } };
+        for (int i = 1; i <= pCopies; i++)
+            host.Root.Instances.Add(new GeComponentInstance { Component = copy,
+                Transform = new GeMatrix(new GeVec3d(10, 0, 0), new GeVec3d(0, 1, 0), new GeVec3d(0, 0, 10), new GeVec3d(0, i * 0.001, 0)) });
+        pPlugin = host.Plugin();
+        var r = pPlugin.GetRenderer();
+        r.Camera.CopyFrom(host.View.Cam);
+        r.Callback = pCb;
+        return r;
+    }
+
+    [Fact]
+    public void FinalRenderReportsProgressAndTheLastFrame()
+    {
+        var cb = new TestCallback();
+        PluginMain p;
+        var r = FinalRenderer(cb, out p);
+        r.SetPropertyValue("ospray:TM:Method", new ChoicePropertyValue("Simple"));
+        r.SetPropertyValue("ospray:Bg:Color", new ColorPropertyValue(Color.Blue));
+        r.StartRendering(8, 6);
+
+        Assert.Equal(100000, cb.Progress[cb.Progress.Count - 1]);
+        Assert.Equal(new object[] { 8, 6, Pelvitor.Plugin.PixelFormat.Rgba8 }, new object[] { cb.Width, cb.Height, cb.Format });
+        Assert.Equal(new byte[] { 255, 0, 0, 255 }, Pixel(cb, 4, 3));
+        Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(cb, 0, 0));
+        Assert.Equal(1, cb.Released);
+        Assert.Null(cb.Error);
+        Assert.Null(p.GetOSPRayProcess());
+    }
+
+    // Killed while the render loop waits: the next call fails and the task ends with an error.
+    [Fact]
+    public void LostRenderProcessEndsTheTaskWithAnError()
+    {
+        var cb = new TestCallback();
+        PluginMain p;
+        var r = FinalRenderer(cb, out p);
+        var worker = new Thread(() => r.StartRendering(8, 6)) { IsBackground = true };
+        worker.Start();
+        Assert.True(cb.Started.WaitOne(30000));
+        p.GetOSPRayProcess().Kill();
+
+        Assert.True(worker.Join(10000));
+        Assert.True(cb.Error);
+        Assert.Null(p.GetOSPRayProcess());
+    }
+
+    static void WaitFor(Func<bool> pDone)
+    {
+        for (int n = 0; n < 600 && !pDone(); n++)
+            Thread.Sleep(50);
+        Assert.True(pDone());
+    }
+
+    // The engine starts over (its progress drops) and is paused: the task's progress holds; it
+    // continues, and finishing ends the task before the render is done.
+    [Fact]
+    public void ProgressNeverGoesBackAndPauseContinueFinishWork()
+    {
+        var cb = new TestCallback();
+        PluginMain p;
+        var r = FinalRenderer(cb, out p, 1000);
+        var worker = new Thread(() => r.StartRendering(400, 300)) { IsBackground = true };
+        worker.Start();
+        Func<int> last = () => { lock (cb.Progress) return cb.Progress.Count == 0 ? 0 : cb.Progress[cb.Progress.Count - 1]; };
+        WaitFor(() => last() >= 87500);
+        IOSPRay ospray = r.GetOSPRay();
+        ospray.StartRendering();
+        r.PauseRendering();
+        int reported = last(), count = cb.Progress.Count;
+        WaitFor(() => cb.Progress.Count > count);
+        Assert.Equal(reported, last());
+        Assert.Equal(0f, ospray.GetRenderProgress());
+
+        r.ContinueRendering();
+        WaitFor(() => ospray.GetRenderProgress() > 0);
+        r.PauseRendering();
+        r.FinishRendering();
+        Assert.True(worker.Join(10000));
+        Assert.True(last() < 100000);
+        Assert.Equal(cb.Progress.OrderBy(v => v), cb.Progress);
+        Assert.Equal(new object[] { 400, 300, 1, null }, new object[] { cb.Width, cb.Height, cb.Released, cb.Error });
+        Assert.Null(p.GetOSPRayProcess());
     }
 }

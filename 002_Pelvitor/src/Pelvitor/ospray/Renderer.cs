@@ -89,6 +89,12 @@ namespace pelvitor.ospray {
                     // rate, not at UPDATE_INTERVAL.
                     Thread.Sleep(2000);
 
+                    // Under Mono a call to a render process that is gone waits a minute for its
+                    // timeout, so an ended process is taken as lost here.
+                    Process process = mMain.GetOSPRayProcess();
+                    if (process != null && process.HasExited)
+                        throw new CommunicationException("The render process has ended.");
+
                     UpdateImage(null);
 
                     // Takes a local copy because mExporter can be set to null by cleanup between
