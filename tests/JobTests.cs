@@ -117,6 +117,23 @@ public class JobTests
     }
 
     [Fact]
+    public void SaveImageClampsHdrFloatsToBytes()
+    {
+        var plugin = new FakeHost().Plugin();
+        var floats = new float[] { 2f, 0.5f, -1f, 1f };
+        var data = new byte[16];
+        System.Buffer.BlockCopy(floats, 0, data, 0, 16);
+        RenderInView.GetInstance().SetFramebuffer(data, 1, 1, Pelvitor.Plugin.PixelFormat.RgbaFloat);
+        var file = TempFile();
+
+        plugin.SaveImage(file);
+
+        using (var png = new Bitmap(file))
+            Assert.Equal(Color.FromArgb(255, 255, 128, 0), png.GetPixel(0, 0));
+        File.Delete(file);
+    }
+
+    [Fact]
     public void SaveImageWritesNothingBeforeAnImage()
     {
         var plugin = new FakeHost().Plugin();

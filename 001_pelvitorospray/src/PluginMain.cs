@@ -312,6 +312,15 @@ namespace pelvitor.ospray
 
             int width = mRenderInView.GetLatestImageWidth();
             int height = mRenderInView.GetLatestImageHeight();
+            // With HDR output the view holds R,G,B,A floats: they are clamped to bytes.
+            if (data.Length == width * height * 16)
+            {
+                var floats = new float[width * height * 4];
+                Buffer.BlockCopy(data, 0, floats, 0, data.Length);
+                data = new byte[floats.Length];
+                for (int i = 0; i < floats.Length; i++)
+                    data[i] = (byte)(Math.Min(Math.Max(floats[i], 0f), 1f) * 255f + 0.5f);
+            }
             // The view's image holds R,G,B,A bytes, rows top to bottom; the bitmap holds B,G,R,A.
             var bgra = new byte[width * height * 4];
             for (int i = 0; i < bgra.Length; i += 4)
