@@ -102,10 +102,9 @@ public class ExportTests
         mHost.Root.Meshes.AddRange(new[] { Tri("Brick"), Tri("Brick"), Tri(), Tri(), Tri(null, null, Color.Blue) });
         Export();
 
-        var tMats = Meshes().Select(m => m.Item5).ToArray();
-        Assert.Equal(3, tMats.Distinct().Count());
-        Assert.Equal(tMats[0], tMats[1]);
-        Assert.Equal(tMats[2], tMats[3]);
+        // Worker threads create the meshes in any order: Brick twice, red twice, blue once.
+        var tUses = Meshes().GroupBy(m => m.Item5).Select(g => g.Count()).OrderBy(n => n);
+        Assert.Equal(new[] { 1, 2, 2 }, tUses);
         Assert.Single(Created<Material>());
         Assert.Equal(2, Created<Vector3f>().Length);
     }
