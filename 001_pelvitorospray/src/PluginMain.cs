@@ -319,7 +319,7 @@ namespace pelvitor.ospray
                 Buffer.BlockCopy(data, 0, floats, 0, data.Length);
                 data = new byte[floats.Length];
                 for (int i = 0; i < floats.Length; i++)
-                    data[i] = (byte)(Math.Min(Math.Max(floats[i], 0f), 1f) * 255f + 0.5f);
+                    data[i] = Renderer.ClampToByte(floats[i]);
             }
             // The view's image holds R,G,B,A bytes, rows top to bottom; the bitmap holds B,G,R,A.
             var bgra = new byte[width * height * 4];

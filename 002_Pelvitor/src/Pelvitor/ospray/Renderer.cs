@@ -1191,7 +1191,7 @@ namespace pelvitor.ospray {
             }
         }
 
-        private static byte ClampToByte(float pValue) {
+        internal static byte ClampToByte(float pValue) {
             return (byte)(Math.Min(Math.Max(pValue, 0f), 1f) * 255f + 0.5f);
         }
 
