@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Pelvitor.Plugin;
 using pelvitor.ospray;
 using Xunit;
@@ -67,6 +69,29 @@ public class ViewTests
         Assert.Equal(0, host.View.Overlays);
         Assert.Empty(host.Listeners);
         Assert.True(process.WaitForExit(5000));
+    }
+
+    // The render process ends during a render in view: the image update timer takes it as lost, the render in
+    // view cleans up and tells the user (the test closes the message), and a new start renders again.
+    [Fact]
+    public void LostRenderProcessEndsTheRenderInView()
+    {
+        FakeHost host = Scene();
+        PluginMain p = host.Plugin();
+        p.PelvitorAction(Start, "");
+        p.GetOSPRayProcess().Kill();
+        Form box = null;
+        for (int n = 0; n < 100 && box == null; n++, Thread.Sleep(100))
+            box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "OSPRay");
+        Assert.NotNull(box);
+        box.Invoke((Action)box.Close);
+        Assert.Equal(0, host.View.Overlays);
+        Assert.Empty(host.Listeners);
+        Assert.Null(p.GetOSPRayProcess());
+
+        p.PelvitorAction(Start, "");
+        Assert.Equal(1, host.View.Overlays);
+        p.PelvitorAction(Stop, "");
     }
 
     [Fact]

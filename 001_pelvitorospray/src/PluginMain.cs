@@ -75,6 +75,9 @@ namespace pelvitor.ospray
         {
             // The render process is stopped before the renderer is unregistered, so no render is
             // still attached to a process that outlives the plugin.
+            // A render in view is stopped first, so that its image update timer does not use the ended process.
+            if (mRenderInView != null)
+                mRenderInView.finishOrAbortRendering();
             ExitOSPRayProcess();
 
             if (mRenderer != null)

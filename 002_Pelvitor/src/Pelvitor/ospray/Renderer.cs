@@ -89,12 +89,7 @@ namespace pelvitor.ospray {
                     // rate, not at UPDATE_INTERVAL.
                     Thread.Sleep(2000);
 
-                    // Under Mono a call to a render process that is gone waits a minute for its
-                    // timeout, so an ended process is taken as lost here.
-                    Process process = mMain.GetOSPRayProcess();
-                    if (process != null && process.HasExited)
-                        throw new CommunicationException("The render process has ended.");
-
+                    CheckOSPRayProcess();
                     UpdateImage(null);
 
                     // Takes a local copy because mExporter can be set to null by cleanup between
@@ -1051,11 +1046,32 @@ namespace pelvitor.ospray {
         }
 
         private void OnImageUpdateTimer(object stateInfo) {
-            SendOrPostCallback cb = new SendOrPostCallback(UpdateImage);
+            SendOrPostCallback cb = new SendOrPostCallback(UpdateImageInView);
 
             // Image updates are marshalled to the host thread because the timer fires on a
             // thread-pool thread.
             mMain.Invoke(cb, null, true);
+        }
+
+        // Under Mono a call to a render process that is gone waits a minute for its timeout, so an
+        // ended process is taken as lost at once.
+        private void CheckOSPRayProcess() {
+            Process process = mMain.GetOSPRayProcess();
+            if (process != null && process.HasExited)
+                throw new CommunicationException("The render process has ended.");
+        }
+
+        // A render process lost during a render in view ends it as the StartRendering loop does.
+        private void UpdateImageInView(object pState) {
+            try {
+                CheckOSPRayProcess();
+                UpdateImage(pState);
+            }
+            catch (Exception e) when (e is CommunicationException || e is TimeoutException || e is System.IO.IOException) {
+                Console.WriteLine(e.ToString());
+                CleanUpRendering();
+                Callback.FinishedRendering(true);
+            }
         }
 
         private void UpdateFramebuffer(uint pWidth, uint pHeight, Pelvitor.Plugin.PixelFormat pFormat) {
