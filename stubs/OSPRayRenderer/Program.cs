@@ -14,6 +14,7 @@ namespace OSPRayRenderer
     // Command line: <port>. Serves net.tcp://localhost:<port>/ospray until Exit is called or its stdin closes
     // (the parent holds the other end, so that happens when the parent ends, however it ends).
     // Renders in four passes (rows y % 4 == pass), each in every material's diffuse colour, alpha 0 where nothing is hit.
+    // A variance threshold of 0 sets no end: the render then runs on after its passes, progress below 1, until stopped.
     // Camera: Fov is the vertical field of view in degrees; for an orthographic camera it is half the visible height.
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     class Program : IOSPRay
@@ -250,6 +251,7 @@ namespace OSPRayRenderer
         {
             for (int i = 0; i < f.Depth.Length; i++)
                 f.Depth[i] = float.MaxValue;
+            bool endless = mSettings != null && mSettings.VarianceThreshold == 0;
             for (int pass = 0; pass < 4; pass++)
             {
                 foreach (var inst in f.Instances)
@@ -260,8 +262,11 @@ namespace OSPRayRenderer
                         return;
                     DrawMesh(f, inst.Item1, inst.Item2, inst.Item3, pass);
                 }
-                mProgress = (pass + 1) / 4f;
+                mProgress = (pass + 1) / (endless ? 5f : 4f);
             }
+            // Further passes would draw the same silhouettes again, so the endless render waits for its stop.
+            while (endless && !mStop)
+                Thread.Sleep(10);
         }
 
         // Fills the triangles of one instance on the rows of one pass, nearest surface wins.
