@@ -120,9 +120,7 @@ namespace pelvitor.ospray {
                     }
                 }
             }
-            // Under Mono a call to a render process that is gone throws TimeoutException or
-            // IOException instead of a CommunicationException.
-            catch (Exception e) when (e is CommunicationException || e is TimeoutException || e is System.IO.IOException) {
+            catch (Exception e) when (IsLostProcessError(e)) {
                 Console.WriteLine("catched communication error in StartRendering");
                 Console.WriteLine(e.ToString());
                 CleanUpRendering();
@@ -1061,13 +1059,19 @@ namespace pelvitor.ospray {
                 throw new CommunicationException("The render process has ended.");
         }
 
+        // Under Mono a call to a render process that is gone throws TimeoutException or
+        // IOException instead of a CommunicationException.
+        private static bool IsLostProcessError(Exception pError) {
+            return pError is CommunicationException || pError is TimeoutException || pError is System.IO.IOException;
+        }
+
         // A render process lost during a render in view ends it as the StartRendering loop does.
         private void UpdateImageInView(object pState) {
             try {
                 CheckOSPRayProcess();
                 UpdateImage(pState);
             }
-            catch (Exception e) when (e is CommunicationException || e is TimeoutException || e is System.IO.IOException) {
+            catch (Exception e) when (IsLostProcessError(e)) {
                 Console.WriteLine(e.ToString());
                 CleanUpRendering();
                 Callback.FinishedRendering(true);
