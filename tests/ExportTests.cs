@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Pelvitor.Plugin;
 using pelvitor.ospray;
 using Xunit;
@@ -107,6 +108,24 @@ public class ExportTests
         Assert.Equal(new[] { 1, 2, 2 }, tUses);
         Assert.Single(Created<Material>());
         Assert.Equal(2, Created<Vector3f>().Length);
+    }
+
+    [Fact]
+    public void MeshWorkersCallTheRenderProcessOneAtATime()
+    {
+        for (int i = 0; i < 40; i++)
+        {
+            mHost.Materials["M" + i] = new DbMaterial { DiffuseColor = Color.FromArgb(i, 0, 0) };
+            mHost.Root.Meshes.Add(Tri("M" + i));
+        }
+        var pRec = new OverlapOSPRay();
+        var e = new Exporter(mHost.Plugin(), pRec);
+        Assert.True(e.Initialize());
+        Assert.Equal(0u, e.ExportForRendering());
+
+        Assert.False(pRec.Overlapped);
+        Assert.Equal(40, pRec.Created.Values.OfType<Material>().Count());
+        Assert.Equal(40, pRec.InstanceMeshes.Length);
     }
 
     [Theory]
@@ -237,6 +256,26 @@ public class ExportTests
     {
         public byte[] Pixels;
         public new long CreateTexture(ImageBuffer pImage) { Pixels = File.ReadAllBytes(pImage.Name); return base.CreateTexture(pImage); }
+    }
+
+    // Notes when a call starts while another is still running, as two calls on one channel would.
+    class OverlapOSPRay : RecordingOSPRay, IOSPRay
+    {
+        int mBusy;
+        public bool Overlapped;
+
+        long Call(Func<long> pCall)
+        {
+            if (Interlocked.Increment(ref mBusy) > 1)
+                Overlapped = true;
+            Thread.Sleep(2);
+            try { lock (this) return pCall(); }
+            finally { Interlocked.Decrement(ref mBusy); }
+        }
+
+        public new long CreateMesh(float[] pVertices, float[] pNormals, float[] pTexCoords, uint[] pIndices, long pMaterial)
+        { return Call(() => base.CreateMesh(pVertices, pNormals, pTexCoords, pIndices, pMaterial)); }
+        public new long CreateMaterial(Material pMaterial) { return Call(() => base.CreateMaterial(pMaterial)); }
     }
 
     class BitmapImage : IImage

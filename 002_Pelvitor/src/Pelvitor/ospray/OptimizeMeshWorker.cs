@@ -62,21 +62,20 @@ namespace pelvitor.ospray
 					
 					// A null result leaves data.Id untouched, so that mesh gets no OSPRay mesh.
 					if (optimized != null) {
-						long materialId;
-						// The exporter's material and texture caches are plain dictionaries: one worker
-						// at a time.
+						// The exporter's material and texture caches are plain dictionaries, and under Mono
+						// the channel to the render process takes one call at a time: one worker at a time.
 						lock (mExporter) {
-							materialId = mExporter.ExportMeshMaterial(data.RawMesh.geMesh);
+							long materialId = mExporter.ExportMeshMaterial(data.RawMesh.geMesh);
+							
+							float[] textureCoords = null;
+							// Texture coordinates are passed only for textured meshes; otherwise null
+							// goes to CreateMesh.
+							if (mExporter.IsMeshTextured(data.RawMesh.geMesh)) {
+								textureCoords = optimized.TexCoords.ToFloatArray(null);
+							}
+							data.Id = mOSPRay.CreateMesh(optimized.Vertices.ToFloatArray(), optimized.Normals.ToFloatArray(), 
+							                             textureCoords, optimized.Indices, materialId);
 						}
-						
-						float[] textureCoords = null;
-						// Texture coordinates are passed only for textured meshes; otherwise null
-						// goes to CreateMesh.
-						if (mExporter.IsMeshTextured(data.RawMesh.geMesh)) {
-							textureCoords = optimized.TexCoords.ToFloatArray(null);
-						}
-						data.Id = mOSPRay.CreateMesh(optimized.Vertices.ToFloatArray(), optimized.Normals.ToFloatArray(), 
-						                             textureCoords, optimized.Indices, materialId);
 					}
 				}
 				
