@@ -39,7 +39,8 @@ public unsafe class BridgeTests
         Assert.True(a.Equals(b));
         Assert.Equal(a.GetHashCode(), b.GetHashCode());
         Assert.False(a.Equals(other));
-        // Releasing one wrapper leaves the other's image alive.
+        // Releasing one wrapper, even twice, leaves the other's image alive.
+        a.Dispose();
         a.Dispose();
         Assert.Equal(2, b.Width);
     }

@@ -197,6 +197,7 @@ namespace pelvitor.plugin
                 {
                     Module1.ckx(impl);
                     Module1.delete((void*)impl);
+                    this.mImpl = null;
                 }
 			}
 			else
