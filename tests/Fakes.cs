@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Pelvitor.Plugin;
@@ -54,6 +55,16 @@ class FakeHost : IActionManager, IRenderManager, IAppManager, ICameraManager, IG
     }
     public int SelectedView { get { return 0; } }
     public IView getView(int pIndex) { return pIndex == 0 ? View : null; }
+
+    // Closes the message box with this caption once it shows (MessageBox.Show is modal); false if none shows in 10 s.
+    public static bool CloseMessage(string pCaption)
+    {
+        Form box = null;
+        for (int n = 0; n < 100 && box == null; n++, Thread.Sleep(100))
+            box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == pCaption);
+        box?.Invoke((Action)box.Close);
+        return box != null;
+    }
 
     class ImmediateContext : SynchronizationContext
     {

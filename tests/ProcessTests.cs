@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using pelvitor.ospray;
 using Xunit;
 
@@ -34,6 +35,21 @@ public class ProcessTests
         plugin.ExitOSPRayProcess();
         Assert.True(process.HasExited);
         Assert.Null(plugin.GetOSPRayProcess());
+    }
+
+    // A second start while the render process runs is refused with a message (the test closes it) and leaves it running.
+    [Fact]
+    public void ASecondStartLeavesTheRunningProcess()
+    {
+        var plugin = new FakeHost().Plugin();
+        plugin.CreateProcessAndExporter();
+        var process = plugin.GetOSPRayProcess();
+        var closer = Task.Run(() => FakeHost.CloseMessage(""));
+        Assert.Null(plugin.CreateProcessAndExporter());
+        Assert.True(closer.Result);
+        Assert.False(process.HasExited);
+        Assert.Same(process, plugin.GetOSPRayProcess());
+        plugin.ExitOSPRayProcess();
     }
 
     // A render process that died is not asked to exit: a call to it would wait a minute for its timeout.

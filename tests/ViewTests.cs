@@ -80,11 +80,7 @@ public class ViewTests
         PluginMain p = host.Plugin();
         p.PelvitorAction(Start, "");
         p.GetOSPRayProcess().Kill();
-        Form box = null;
-        for (int n = 0; n < 100 && box == null; n++, Thread.Sleep(100))
-            box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "OSPRay");
-        Assert.NotNull(box);
-        box.Invoke((Action)box.Close);
+        Assert.True(FakeHost.CloseMessage("OSPRay"));
         Assert.Equal(0, host.View.Overlays);
         Assert.Empty(host.Listeners);
         Assert.Null(p.GetOSPRayProcess());

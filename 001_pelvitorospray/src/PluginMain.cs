@@ -138,10 +138,13 @@ namespace pelvitor.ospray
                 // cleared on every exit path, including early returns.
                 PelvitorApp.BeginShowOperationDelay();
 
-                // Only one render process may run at a time; the throw lands in the catch below,
-                // which reports it and then calls ExitOSPRayProcess.
+                // Only one render process may run at a time: a second start is refused and leaves the
+                // running one alone.
                 if (mOspProcess != null && !mOspProcess.HasExited)
-                    throw new Exception("OSPRay process is already running."); // don't start two processes.
+                {
+                    HandleError("OSPRay process is already running."); // don't start two processes.
+                    return null;
+                }
 
                 mOSPRay = StartOSPRayProcess(false);
 
@@ -156,6 +159,7 @@ namespace pelvitor.ospray
                 if (!mOSPRay.Init())
                 {
                     HandleError("Failed to initialize OSPRay Render.");
+                    ExitOSPRayProcess();
                     return null;
                 }
 
@@ -163,6 +167,7 @@ namespace pelvitor.ospray
                 if (!exporter.Initialize())
                 {
                     HandleError("Failed to initialize Exporter.");
+                    ExitOSPRayProcess();
                     return null;
                 }
 

@@ -408,11 +408,12 @@ namespace pelvitor.ospray
                 PelvitorApp.BeginShowOperationDelay();
 
                 Process lOSPRayProcess = mOspProcess;
-                // Only one render process at a time is allowed. This throw is handled by the catch
-                // below like any other failure.
+                // Only one render process at a time is allowed: a second start is refused and
+                // leaves the running one alone.
                 if ((lOSPRayProcess != null) && !lOSPRayProcess.HasExited)
                 {
-                    throw new Exception("OSPRay process is already running.");
+                    HandleError("OSPRay process is already running.");
+                    return null;
                 }
 
                 mOSPRay = StartOSPRayProcess(false);
@@ -426,6 +427,7 @@ namespace pelvitor.ospray
                 if (!mOSPRay.Init())
                 {
                     HandleError("Failed to initialize OSPRay Render.");
+                    ExitOSPRayProcess();
                     return null;
                 }
 
@@ -433,6 +435,7 @@ namespace pelvitor.ospray
                 if (!lExporter.Initialize())
                 {
                     HandleError("Failed to initialize Exporter.");
+                    ExitOSPRayProcess();
                     return null;
                 }
 
