@@ -84,6 +84,15 @@ public class ExportTests
         Assert.Equal(new float[] { 0, 1, 0 }, mRec.InstanceTransforms[1].Skip(12).Take(3).Select(f => (float)Math.Round(f, 5)));
     }
 
+    // The mesh cache's key is the host mesh: a key with other arrays of the same host mesh finds it.
+    [Fact]
+    public void MeshesOfOneHostMeshAreOneCacheKey()
+    {
+        var pMesh = Tri();
+        var pCache = new System.Collections.Generic.Dictionary<MeshOptimizer.Mesh, int> { { new MeshOptimizer.Mesh { geMesh = pMesh, Vertices = pMesh.Vertices }, 1 } };
+        Assert.True(pCache.ContainsKey(new MeshOptimizer.Mesh { geMesh = pMesh, Vertices = (GeVec3f[])pMesh.Vertices.Clone() }));
+    }
+
     [Fact]
     public void CameraLayerIsSkipped()
     {

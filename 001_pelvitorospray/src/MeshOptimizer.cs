@@ -75,9 +75,9 @@ namespace pelvitor.ospray
                     if (current.CompareTo(next) == 0)
                     {
                         // Equal triangles can sit in any order after sorting, so the kept entry is
-                        // swapped for the one with the smaller source index.
+                        // swapped for the one with the smaller source index, which later ones meet.
                         if (current.SourceIndex > next.SourceIndex)
-                            uniqueTris[uniqueTris.Count - 1] = next;
+                            uniqueTris[uniqueTris.Count - 1] = current = next;
                     }
                     else
                     {
@@ -261,17 +261,13 @@ namespace pelvitor.ospray
             }
 
             /// <summary>
-            /// Hashes the array references, not their contents, combining them with factor 31.
+            /// Hashes the geMesh reference that Equals compares, so equal meshes hash alike.
             /// </summary>
             public override int GetHashCode()
             {
                 int hash = 0;
-                if (Vertices != null)
-                    hash = Vertices.GetHashCode();
-                if (Normals != null)
-                    hash = Normals.GetHashCode() + hash * 31;
-                if (TexCoords != null)
-                    hash = TexCoords.GetHashCode() + hash * 31;
+                if (geMesh != null)
+                    hash = geMesh.GetHashCode();
                 return hash;
             }
 

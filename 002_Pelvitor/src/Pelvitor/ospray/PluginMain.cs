@@ -533,8 +533,8 @@ namespace pelvitor.ospray
             public GeMesh geMesh;
 
             /// <summary>
-            /// Equality compares only the geMesh reference. The hash combines the identities of the
-            /// three arrays, using 31 as a multiplier, and skips any array that is null.
+            /// Equality compares only the geMesh reference, and the hash is that of the geMesh, so
+            /// equal meshes hash alike.
             /// </summary>
             public override bool Equals(object pOther)
             {
@@ -555,22 +555,10 @@ namespace pelvitor.ospray
             {
                 int lHash = 0;
 
-                GeVec3f[] lVertices = Vertices;
-                if (lVertices != null)
+                GeMesh lGeMesh = geMesh;
+                if (lGeMesh != null)
                 {
-                    lHash = lVertices.GetHashCode();
-                }
-
-                GeVec3f[] lNormals = Normals;
-                if (lNormals != null)
-                {
-                    lHash = lNormals.GetHashCode() + lHash * 31;
-                }
-
-                GeVec2f[] lTexCoords = TexCoords;
-                if (lTexCoords != null)
-                {
-                    lHash = lTexCoords.GetHashCode() + lHash * 31;
+                    lHash = lGeMesh.GetHashCode();
                 }
 
                 return lHash;
@@ -593,7 +581,7 @@ namespace pelvitor.ospray
         /// </summary>
         public MeshOptimizer.IndexedMesh GetOptimizedMesh(Mesh pMesh)
         {
-            if ((pMesh == null) || (pMesh.Vertices == null))
+            if ((pMesh == null) || (pMesh.Vertices == null) || (pMesh.Vertices.Length < 3))
             {
                 return null;
             }
@@ -681,7 +669,7 @@ namespace pelvitor.ospray
                     /* Keep the one with the lower original index */
                     if (lLastTriangle.SourceIndex > lTriangle.SourceIndex)
                     {
-                        lUniqueTriangles[lUniqueTriangles.Count - 1] = lTriangle;
+                        lUniqueTriangles[lUniqueTriangles.Count - 1] = lLastTriangle = lTriangle;
                     }
                     continue;
                 }
