@@ -218,10 +218,9 @@ namespace pelvitor.ospray
 				MaterialData lMaterialData = new MaterialData();
 				lMaterialData.Name = pName;
 				lMaterialData.IsRoomMaterial = false;
-				// The "|| lMaterialId == 0" branch also runs when the name was never cached,
-				// because TryGetValue then leaves the id at 0, so UpdateMaterial is called with id
-				// 0.
-				if (mMaterialCache.TryGetValue(lMaterialData, out lMaterialId) || (lMaterialId == 0))
+				// TryGetValue leaves the id at 0 when the name was never cached, so only materials
+				// the scene already holds are updated.
+				if (mMaterialCache.TryGetValue(lMaterialData, out lMaterialId) || (lMaterialId != 0))
 				{
 					DbMaterial lDbMaterial = mMain.GetMaterials().GetMaterial(pName);
 					if (lDbMaterial == null)
@@ -244,7 +243,7 @@ namespace pelvitor.ospray
 				lMaterialData.IsRoomMaterial = true;
                 // Same lookup for the room variant; a name can be cached twice, once per
                 // IsRoomMaterial value, and each copy is converted with its own flag.
-                if (mMaterialCache.TryGetValue(lMaterialData, out lMaterialId) || (lMaterialId == 0))
+                if (mMaterialCache.TryGetValue(lMaterialData, out lMaterialId) || (lMaterialId != 0))
                 {
 					DbMaterial lDbMaterial = mMain.GetMaterials().GetMaterial(pName);
 

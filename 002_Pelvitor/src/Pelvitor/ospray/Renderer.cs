@@ -1024,8 +1024,9 @@ namespace pelvitor.ospray {
             Timer t = mImageUpdateTimer;
             if (t != null)
                 t.Change(Timeout.Infinite, Timeout.Infinite);
-            // The timer is stopped above but not disposed before the reference is dropped.
+            // The timer is stopped above and disposed before the reference is dropped.
             if (mImageUpdateTimer != null) {
+                mImageUpdateTimer.Dispose();
                 mImageUpdateTimer = null;
             }
             // Clearing mExporter ends the StartRendering poll loop and makes a later
