@@ -75,7 +75,8 @@ namespace pelvitor.ospray
                     if (current.CompareTo(next) == 0)
                     {
                         // Equal triangles can sit in any order after sorting, so the kept entry is
-                        // swapped for the one with the smaller source index, which later ones meet.
+                        // swapped for the one with the smaller source index, which later duplicates
+                        // are then compared with.
                         if (current.SourceIndex > next.SourceIndex)
                             uniqueTris[uniqueTris.Count - 1] = current = next;
                     }
