@@ -1,9 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
-using System.Linq;
 using System.Threading;
-using System.Windows.Forms;
 using Pelvitor.Plugin;
 using pelvitor.ospray;
 using Xunit;
