@@ -854,9 +854,9 @@ namespace pelvitor.ospray
                 Type = LightType.Ambient,
                 Color = new Vector3f()
                 {
-                    x = (float)((double)pColor.R / 255.0),
-                    y = (float)((double)pColor.G / 255.0),
-                    z = (float)((double)pColor.B / 255.0),
+                    x = (float)(pColor.R / 255.0),
+                    y = (float)(pColor.G / 255.0),
+                    z = (float)(pColor.B / 255.0),
                 },
                 Intensity = (float)pIntensity,
             };

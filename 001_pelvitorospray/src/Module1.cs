@@ -11,62 +11,62 @@ internal partial class Module1
         [DllImport("FreeImage.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe void FreeImage_Unload(FIBITMAP* arg_0);
+        internal extern static unsafe void FreeImage_Unload(FIBITMAP* dib);
 
         [DllImport("FreeImage.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe uint FreeImage_GetHeight(FIBITMAP* arg_0);
+        internal extern static unsafe uint FreeImage_GetHeight(FIBITMAP* dib);
 
         [DllImport("FreeImage.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe uint FreeImage_GetWidth(FIBITMAP* arg_0);
+        internal extern static unsafe uint FreeImage_GetWidth(FIBITMAP* dib);
 
         [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe sbyte* XStringChars(pelvitor.XString* arg_0);
+        internal extern static unsafe sbyte* XStringChars(pelvitor.XString* str);
 
         [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe std.bo* XStringToStdString(pelvitor.XString* arg_0);
+        internal extern static unsafe std.basic_string* XStringToStdString(pelvitor.XString* str);
 
         [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe int eprAtomicIncrement(int* arg_0);
+        internal extern static unsafe int eprAtomicIncrement(int* value);
 
         [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe void eomFree(void* arg_0);
+        internal extern static unsafe void eomFree(void* block);
 
         [DllImport("FreeImage.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe FIBITMAP* FreeImage_TmoReinhard05(FIBITMAP* arg_0, double arg_4, double arg_C);
+        internal extern static unsafe FIBITMAP* FreeImage_TmoReinhard05(FIBITMAP* src, double intensity, double contrast);
 
         [DllImport("FreeImage.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe FIBITMAP* FreeImage_TmoDrago03(FIBITMAP* arg_0, double arg_4, double arg_C);
+        internal extern static unsafe FIBITMAP* FreeImage_TmoDrago03(FIBITMAP* src, double gamma, double exposure);
 
         [DllImport("FreeImage.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe byte* FreeImage_GetBits(FIBITMAP* arg_0);
+        internal extern static unsafe byte* FreeImage_GetBits(FIBITMAP* dib);
 
         [DllImport("msvcr100.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe int memcpy_s(void* arg_0, uint arg_4, void* arg_8, uint arg_C);
+        internal extern static unsafe int memcpy_s(void* dest, uint destSize, void* src, uint count);
 
         [DllImport("FreeImage.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         [MethodImpl(MethodImplOptions.Unmanaged)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe FIBITMAP* FreeImage_AllocateT(FREE_IMAGE_TYPE arg_0, int arg_4, int arg_8, int arg_C, uint arg_10, uint arg_14, uint arg_18);
+        internal extern static unsafe FIBITMAP* FreeImage_AllocateT(FREE_IMAGE_TYPE type, int width, int height, int bpp, uint redMask, uint greenMask, uint blueMask);
 
         /// <summary>
         /// Each component is narrowed from double to float, so precision beyond float is lost.
@@ -90,32 +90,32 @@ internal partial class Module1
             {
                 return null;
             }
-            int num = pVA.Length;
-            float[] array = new float[num * 2];
-            int num2 = 0;
+            int count = pVA.Length;
+            float[] result = new float[count * 2];
+            int offset = 0;
             // With a transform each point goes through double precision and is narrowed back.
             // Without one the floats are copied directly.
-            if ((object)pTransform != null)
+            if (pTransform != null)
             {
                 for (int i = 0; i < pVA.Length; i++)
                 {
-                    GeVec2d geVec2d = pVA[i].ToVec2d();
-                    GeVec2d geVec2d2 = pTransform.Transform(geVec2d);
-                    array[num2] = (float)geVec2d2.x;
-                    array[num2 + 1] = (float)geVec2d2.y;
-                    num2 += 2;
+                    GeVec2d point = pVA[i].ToVec2d();
+                    GeVec2d transformed = pTransform.Transform(point);
+                    result[offset] = (float)transformed.x;
+                    result[offset + 1] = (float)transformed.y;
+                    offset += 2;
                 }
             }
             else
             {
                 for (int i = 0; i < pVA.Length; i++)
                 {
-                    array[num2] = pVA[i].x;
-                    array[num2 + 1] = pVA[i].y;
-                    num2 += 2;
+                    result[offset] = pVA[i].x;
+                    result[offset + 1] = pVA[i].y;
+                    offset += 2;
                 }
             }
-            return array;
+            return result;
         }
 
         internal static float[] ToFloatArray(GeVec3f[] pVA)
@@ -124,15 +124,15 @@ internal partial class Module1
             {
                 return null;
             }
-            int num = pVA.Length;
-            float[] array = new float[num * 3];
+            int count = pVA.Length;
+            float[] result = new float[count * 3];
             for (int i = 0; i < pVA.Length; i++)
             {
-                array[i * 3] = pVA[i].x;
-                array[i * 3 + 1] = pVA[i].y;
-                array[i * 3 + 2] = pVA[i].z;
+                result[i * 3] = pVA[i].x;
+                result[i * 3 + 1] = pVA[i].y;
+                result[i * 3 + 2] = pVA[i].z;
             }
-            return array;
+            return result;
         }
 
         /// <summary>
@@ -140,13 +140,13 @@ internal partial class Module1
         /// </summary>
         internal static float[] ToFloatArray(GeMatrix pM)
 		{
-            float[] array = new float[16];
-            double[] array2 = pM.Get();
+            float[] result = new float[16];
+            double[] values = pM.Get();
             for (int i = 0; i < 16; i++)
             {
-                array[i] = (float)array2[i];
+                result[i] = (float)values[i];
             }
-            return array;
+            return result;
         }
 
         internal static void PrintElapsed(DateTime pStarTime, string pMsg)
@@ -167,62 +167,62 @@ internal partial class Module1
         [return: MarshalAs(UnmanagedType.U1)]
 		internal unsafe static bool IsLess(pelvitor.XString* pLhs, pelvitor.XString* pRhs)
 		{
-            std.bo* value = Module1.XStringToStdString(pRhs);
-            std.bo* value2 = Module1.XStringToStdString(pLhs);
+            std.basic_string* rhs = Module1.XStringToStdString(pRhs);
+            std.basic_string* lhs = Module1.XStringToStdString(pLhs);
             // When the int at byte 20 is 16 or more, the characters are reached through the
             // pointer stored at the start. Otherwise they lie inline in the object.
-            sbyte* data = (uint)(*(int*)((byte*)value + 20)) >= 16 ? *(sbyte**)value : (sbyte*)value;
-            // True only when xi reports a negative result for the left text against the right
+            sbyte* data = (uint)(*(int*)((byte*)rhs + 20)) >= 16 ? *(sbyte**)rhs : (sbyte*)rhs;
+            // True only when StdStringCompare reports a negative result for the left text against the right
             // text.
-            return Module1.xi(value2, 0u, (uint)(*(int*)((byte*)value2 + 16)), data, (uint)(*(int*)((byte*)value + 16))) < 0;
+            return Module1.StdStringCompare(lhs, 0u, (uint)(*(int*)((byte*)lhs + 16)), data, (uint)(*(int*)((byte*)rhs + 16))) < 0;
         }
 
         internal unsafe static void WriteMember(pelvitor.util.JsonWriter* _this, sbyte* pName, double pValue)
 		{
             // The name must be non-null and NUL-terminated. The length excludes the terminator,
             // and an empty name gives 0.
-            sbyte* ptr = pName;
+            sbyte* nameEnd = pName;
             if (*pName != 0)
             {
                 do
                 {
-                    ptr = ptr + 1;
+                    nameEnd = nameEnd + 1;
                 }
-                while (*ptr != 0);
+                while (*nameEnd != 0);
             }
             // The key is written before the value, so the order of these calls must stay.
-            Module1.xs((rapidjson.cl*)_this, rapidjson.Type.kStringType);
-            Module1.xq((rapidjson.cq*)_this, pName, (uint)((int)(ptr - pName)));
-            Module1.xo((rapidjson.cl*)_this, pValue);
+            Module1.PrettyPrefix((rapidjson.PrettyWriter*)_this, rapidjson.Type.kStringType);
+            Module1.WriteString((rapidjson.Writer*)_this, pName, (uint)((int)(nameEnd - pName)));
+            Module1.Double((rapidjson.PrettyWriter*)_this, pValue);
         }
 
         internal unsafe static void WriteMember(pelvitor.util.JsonWriter* _this, sbyte* pName, sbyte* pValue)
 		{
-            rapidjson.cl* _this2 = (rapidjson.cl*)_this;
-            sbyte* ptr = pName;
+            rapidjson.PrettyWriter* writer = (rapidjson.PrettyWriter*)_this;
+            sbyte* nameEnd = pName;
             if (*pName != 0)
             {
                 do
                 {
-                    ptr = ptr + 1;
+                    nameEnd = nameEnd + 1;
                 }
-                while (*ptr != 0);
+                while (*nameEnd != 0);
             }
-            Module1.xs(_this2, rapidjson.Type.kStringType);
-            Module1.xq((rapidjson.cq*)_this, pName, (uint)((int)(ptr - pName)));
+            Module1.PrettyPrefix(writer, rapidjson.Type.kStringType);
+            Module1.WriteString((rapidjson.Writer*)_this, pName, (uint)((int)(nameEnd - pName)));
             // The value has the same rules as the name: non-null, NUL-terminated, length without
             // the terminator.
-            sbyte* ptr2 = pValue;
+            sbyte* valueEnd = pValue;
             if (*pValue != 0)
             {
                 do
                 {
-                    ptr2 = ptr2 + 1;
+                    valueEnd = valueEnd + 1;
                 }
-                while (*ptr2 != 0);
+                while (*valueEnd != 0);
             }
-            Module1.xs(_this2, rapidjson.Type.kStringType);
-            Module1.xq((rapidjson.cq*)_this, pValue, (uint)((int)(ptr2 - pValue)));
+            Module1.PrettyPrefix(writer, rapidjson.Type.kStringType);
+            Module1.WriteString((rapidjson.Writer*)_this, pValue, (uint)((int)(valueEnd - pValue)));
         }
 
         /// <summary>
@@ -299,32 +299,32 @@ internal partial class Module1
         /// </summary>
         internal unsafe static Color ToColor(pelvitor.util.EVec3d* pVec)
 		{
-            double num = *(double*)((byte*)pVec + 16) * 255.0;
-            double num2 = (num < 255.0) ? num : 255.0;
-            double num4 = (num2 > 0.0) ? num2 : 0.0;
-            double num5 = *(double*)((byte*)pVec + 8) * 255.0;
-            double num6 = (num5 < 255.0) ? num5 : 255.0;
-            double num8 = (num6 > 0.0) ? num6 : 0.0;
-            double num9 = *(double*)pVec * 255.0;
-            double num10 = (num9 < 255.0) ? num9 : 255.0;
-            double a = (num10 > 0.0) ? num10 : 0.0;
-            return Color.FromArgb((int)a, (int)num8, (int)num4);
+            double blue = *(double*)((byte*)pVec + 16) * 255.0;
+            double blueCapped = (blue < 255.0) ? blue : 255.0;
+            double blueClamped = (blueCapped > 0.0) ? blueCapped : 0.0;
+            double green = *(double*)((byte*)pVec + 8) * 255.0;
+            double greenCapped = (green < 255.0) ? green : 255.0;
+            double greenClamped = (greenCapped > 0.0) ? greenCapped : 0.0;
+            double red = *(double*)pVec * 255.0;
+            double redCapped = (red < 255.0) ? red : 255.0;
+            double redClamped = (redCapped > 0.0) ? redCapped : 0.0;
+            return Color.FromArgb((int)redClamped, (int)greenClamped, (int)blueClamped);
         }
 
         internal unsafe static void WriteMember(pelvitor.util.JsonWriter* _this, sbyte* pName, [MarshalAs(UnmanagedType.U1)] bool pValue)
 		{
-            rapidjson.cl* _this2 = (rapidjson.cl*)_this;
-            sbyte* ptr = pName;
+            rapidjson.PrettyWriter* writer = (rapidjson.PrettyWriter*)_this;
+            sbyte* nameEnd = pName;
             if (*pName != 0)
             {
                 do
                 {
-                    ptr = ptr + 1;
+                    nameEnd = nameEnd + 1;
                 }
-                while (*ptr != 0);
+                while (*nameEnd != 0);
             }
-            Module1.xs(_this2, rapidjson.Type.kStringType);
-            Module1.xq((rapidjson.cq*)_this, pName, (uint)((int)(ptr - pName)));
+            Module1.PrettyPrefix(writer, rapidjson.Type.kStringType);
+            Module1.WriteString((rapidjson.Writer*)_this, pName, (uint)((int)(nameEnd - pName)));
             // The value type is announced before the bool itself is written, matching the string
             // case.
             rapidjson.Type type;
@@ -336,8 +336,8 @@ internal partial class Module1
             {
                 type = rapidjson.Type.kTrueType;
             }
-            Module1.xs(_this2, type);
-            Module1.abg((rapidjson.cq*)_this, pValue);
+            Module1.PrettyPrefix(writer, type);
+            Module1.WriteBool((rapidjson.Writer*)_this, pValue);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -382,76 +382,76 @@ internal partial class Module1
 		{
             // The previous tone-mapped result is freed on every call, so a pointer returned
             // earlier stays valid only until the next ToneMapDrago call.
-            if (Module1.sz != null)
+            if (Module1.sDragoResult != null)
             {
-                Module1.FreeImage_Unload(Module1.sz);
-                Module1.sz = null;
+                Module1.FreeImage_Unload(Module1.sDragoResult);
+                Module1.sDragoResult = null;
             }
-            if (Module1.sy != null)
+            if (Module1.sDragoSource != null)
             {
-                if (Module1.FreeImage_GetWidth(Module1.sy) != pWidth || Module1.FreeImage_GetHeight(Module1.sy) != pHeight)
+                if (Module1.FreeImage_GetWidth(Module1.sDragoSource) != pWidth || Module1.FreeImage_GetHeight(Module1.sDragoSource) != pHeight)
                 {
-                    Module1.FreeImage_Unload(Module1.sy);
-                    Module1.sy = null;
+                    Module1.FreeImage_Unload(Module1.sDragoSource);
+                    Module1.sDragoSource = null;
                 }
             }
-            // The input bitmap in sy is kept between calls and reallocated only when the size
-            // changes. A failed allocation leaves sy null, so the next call tries again.
-            if (Module1.sy == null)
+            // The input bitmap in sDragoSource is kept between calls and reallocated only when the size
+            // changes. A failed allocation leaves sDragoSource null, so the next call tries again.
+            if (Module1.sDragoSource == null)
             {
-                Module1.sy = Module1.FreeImage_AllocateT(FREE_IMAGE_TYPE.FIT_RGBAF, (int)pWidth, (int)pHeight, 16, 0u, 0u, 0u);
-                if (Module1.sy == null)
+                Module1.sDragoSource = Module1.FreeImage_AllocateT(FREE_IMAGE_TYPE.FIT_RGBAF, (int)pWidth, (int)pHeight, 16, 0u, 0u, 0u);
+                if (Module1.sDragoSource == null)
                 {
                     return null;
                 }
             }
             // Each pixel takes 16 bytes (four floats), so pData must hold at least width * height
             // * 4 floats. For example, 1920 x 1080 copies 33,177,600 bytes.
-            uint num = pWidth * pHeight * 16u;
-            Module1.memcpy_s(Module1.FreeImage_GetBits(Module1.sy), num, pData, num);
-            // sz is set only after a successful copy, so a null return here also leaves no result
+            uint size = pWidth * pHeight * 16u;
+            Module1.memcpy_s(Module1.FreeImage_GetBits(Module1.sDragoSource), size, pData, size);
+            // sDragoResult is set only after a successful copy, so a null return here also leaves no result
             // to free next time.
-            Module1.sz = Module1.FreeImage_TmoDrago03(Module1.sy, pGamma, pExposure);
-            if (Module1.sz == null)
+            Module1.sDragoResult = Module1.FreeImage_TmoDrago03(Module1.sDragoSource, pGamma, pExposure);
+            if (Module1.sDragoResult == null)
             {
                 return null;
             }
-            return Module1.FreeImage_GetBits(Module1.sz);
+            return Module1.FreeImage_GetBits(Module1.sDragoResult);
         }
 
         internal unsafe static void* ToneMapReinhard(float* pData, uint pWidth, uint pHeight, double pIntensity, double pContrast)
 		{
-            // Same caching as ToneMapDrago, but this function uses its own sw/sx pair, so results
+            // Same caching as ToneMapDrago, but this function uses its own sReinhardSource/sReinhardResult pair, so results
             // from the two operators never invalidate each other.
-            if (Module1.sx != null)
+            if (Module1.sReinhardResult != null)
             {
-                Module1.FreeImage_Unload(Module1.sx);
-                Module1.sx = null;
+                Module1.FreeImage_Unload(Module1.sReinhardResult);
+                Module1.sReinhardResult = null;
             }
-            if (Module1.sw != null)
+            if (Module1.sReinhardSource != null)
             {
-                if (Module1.FreeImage_GetWidth(Module1.sw) != pWidth || Module1.FreeImage_GetHeight(Module1.sw) != pHeight)
+                if (Module1.FreeImage_GetWidth(Module1.sReinhardSource) != pWidth || Module1.FreeImage_GetHeight(Module1.sReinhardSource) != pHeight)
                 {
-                    Module1.FreeImage_Unload(Module1.sw);
-                    Module1.sw = null;
+                    Module1.FreeImage_Unload(Module1.sReinhardSource);
+                    Module1.sReinhardSource = null;
                 }
             }
-            if (Module1.sw == null)
+            if (Module1.sReinhardSource == null)
             {
-                Module1.sw = Module1.FreeImage_AllocateT(FREE_IMAGE_TYPE.FIT_RGBAF, (int)pWidth, (int)pHeight, 16, 0u, 0u, 0u);
-                if (Module1.sw == null)
+                Module1.sReinhardSource = Module1.FreeImage_AllocateT(FREE_IMAGE_TYPE.FIT_RGBAF, (int)pWidth, (int)pHeight, 16, 0u, 0u, 0u);
+                if (Module1.sReinhardSource == null)
                 {
                     return null;
                 }
             }
-            uint num = pWidth * pHeight * 16u;
-            Module1.memcpy_s(Module1.FreeImage_GetBits(Module1.sw), num, pData, num);
-            Module1.sx = Module1.FreeImage_TmoReinhard05(Module1.sw, pIntensity, pContrast);
-            if (Module1.sx == null)
+            uint size = pWidth * pHeight * 16u;
+            Module1.memcpy_s(Module1.FreeImage_GetBits(Module1.sReinhardSource), size, pData, size);
+            Module1.sReinhardResult = Module1.FreeImage_TmoReinhard05(Module1.sReinhardSource, pIntensity, pContrast);
+            if (Module1.sReinhardResult == null)
             {
                 return null;
             }
-            return Module1.FreeImage_GetBits(Module1.sx);
+            return Module1.FreeImage_GetBits(Module1.sReinhardResult);
         }
 
         /// <summary>
@@ -460,34 +460,34 @@ internal partial class Module1
         internal unsafe static Vector3f ToVector3f(Color pC)
 		{
             Vector3f result = default(Vector3f);
-            result.x = (float)((double)pC.R / 255.0);
-            result.y = (float)((double)pC.G / 255.0);
-            result.z = (float)((double)pC.B / 255.0);
+            result.x = (float)(pC.R / 255.0);
+            result.y = (float)(pC.G / 255.0);
+            result.z = (float)(pC.B / 255.0);
             return result;
         }
 
-        internal static unsafe FIBITMAP* sy;
-        internal static unsafe FIBITMAP* sz;
-        internal static unsafe FIBITMAP* sw;
-        internal static unsafe FIBITMAP* sx;
+        internal static unsafe FIBITMAP* sDragoSource;
+        internal static unsafe FIBITMAP* sDragoResult;
+        internal static unsafe FIBITMAP* sReinhardSource;
+        internal static unsafe FIBITMAP* sReinhardResult;
 
         [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe int xi(std.bo* arg_0, uint arg_4, uint arg_8, sbyte* arg_C, uint arg_10);
+        internal extern static unsafe int StdStringCompare(std.basic_string* str, uint pos, uint count, sbyte* chars, uint length);
 
         [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe void xs(rapidjson.cl* arg_0, rapidjson.Type arg_4);
+        internal extern static unsafe void PrettyPrefix(rapidjson.PrettyWriter* writer, rapidjson.Type type);
 
         [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe void xq(rapidjson.cq* arg_0, sbyte* arg_4, uint arg_8);
+        internal extern static unsafe void WriteString(rapidjson.Writer* writer, sbyte* str, uint length);
 
         [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe void xo(rapidjson.cl* arg_0, double arg_4);
+        internal extern static unsafe void Double(rapidjson.PrettyWriter* writer, double value);
 
         [DllImport("pelvitor.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
         [SuppressUnmanagedCodeSecurity]
-        internal extern static unsafe void abg(rapidjson.cq* arg_0, [MarshalAs(UnmanagedType.U1)] bool arg_4);
+        internal extern static unsafe void WriteBool(rapidjson.Writer* writer, [MarshalAs(UnmanagedType.U1)] bool value);
     }

@@ -48,95 +48,95 @@ namespace Pelvitor.Plugin
 
 		internal static pelvitor.ospray.Vector3f ToVector3f(GeVec3d pV)
 		{
-			pelvitor.ospray.Vector3f a;
-			a = default(pelvitor.ospray.Vector3f);
-			a.x = (float)pV.x;
-			a.y = (float)pV.y;
-			a.z = (float)pV.z;
-			return a;
+			pelvitor.ospray.Vector3f result;
+			result = default(pelvitor.ospray.Vector3f);
+			result.x = (float)pV.x;
+			result.y = (float)pV.y;
+			result.z = (float)pV.z;
+			return result;
 		}
 
 		internal static pelvitor.ospray.Vector3f ToVector3f(this System.Drawing.Color pC)
 		{
-			pelvitor.ospray.Vector3f a;
-			a = default(pelvitor.ospray.Vector3f);
+			pelvitor.ospray.Vector3f result;
+			result = default(pelvitor.ospray.Vector3f);
 			// Channels are scaled from 0..255 to 0..1, e.g. 128 gives about 0.502.
-			a.x = (float)(pC.R / 255d);
-			a.y = (float)(pC.G / 255d);
-			a.z = (float)(pC.B / 255d);
-			return a;
+			result.x = (float)(pC.R / 255d);
+			result.y = (float)(pC.G / 255d);
+			result.z = (float)(pC.B / 255d);
+			return result;
 		}
 
 		internal static float[] ToFloatArray(this GeVec2f[] pVA, GeMatrix pTransform)
 		{
-			float[] b;
-			int c, d;
-			int g;
+			float[] result;
+			int i, offset;
+			int count;
 			if (pVA == null)
 			{
 				return null;
 			}
-			g = pVA.Length;
+			count = pVA.Length;
 			// Two floats per vertex, interleaved x then y; null input gives null, empty gives an
 			// empty array.
-			b = new float[g * 2];
-			d = 0;
+			result = new float[count * 2];
+			offset = 0;
 			if (pTransform != null)
 			{
-				for (c = 0; c < g; ++c)
+				for (i = 0; i < count; ++i)
 				{
-					GeVec2d h = pVA[c].ToVec2d();
-					GeVec2d i = pTransform.Transform(h);
-					b[d++] = (float)i.x;
-					b[d++] = (float)i.y;
+					GeVec2d point = pVA[i].ToVec2d();
+					GeVec2d transformed = pTransform.Transform(point);
+					result[offset++] = (float)transformed.x;
+					result[offset++] = (float)transformed.y;
 				}
 			}
 			else
 			{
-				for (c = 0; c < g; ++c)
+				for (i = 0; i < count; ++i)
 				{
-					b[d++] = pVA[c].x;
-					b[d++] = pVA[c].y;
+					result[offset++] = pVA[i].x;
+					result[offset++] = pVA[i].y;
 				}
 			}
 
-			return b;
+			return result;
 		}
 
 		internal static float[] ToFloatArray(this GeVec3f[] pVA)
 		{
-			float[] b;
-			int c, d;
-			int e;
+			float[] result;
+			int i, zSlot;
+			int count;
 			if (pVA == null)
 			{
 				return null;
 			}
-			e = pVA.Length;
-			b = new float[e * 3];
-			// d points to the z slot of each triple, e.g. vertex 1 fills indices 3, 4 and 5.
-			for (c = 0, d = 2; c < e; ++c, d += 3)
+			count = pVA.Length;
+			result = new float[count * 3];
+			// zSlot is the z slot of each triple, e.g. vertex 1 fills indices 3, 4 and 5.
+			for (i = 0, zSlot = 2; i < count; ++i, zSlot += 3)
 			{
-				b[d - 2] = pVA[c].x;
-				b[d - 1] = pVA[c].y;
-				b[d] = pVA[c].z;
+				result[zSlot - 2] = pVA[i].x;
+				result[zSlot - 1] = pVA[i].y;
+				result[zSlot] = pVA[i].z;
 			}
 
-			return b;
+			return result;
 		}
 
 		internal static float[] ToFloatArray(this GeMatrix pM)
 		{
-			int a;
-			float[] b = new float[16];
+			int i;
+			float[] result = new float[16];
 			// Assumes Get returns at least 16 values; each is narrowed to float.
-			double[] c = pM.Get();
-			for (a = 0; a < 16; ++a)
+			double[] values = pM.Get();
+			for (i = 0; i < 16; ++i)
 			{
-				b[a] = (float)c[a];
+				result[i] = (float)values[i];
 			}
 
-			return b;
+			return result;
 		}
 
 		internal static void LogElapsed(DateTime pStarTime, string pMsg)
@@ -208,24 +208,24 @@ namespace Pelvitor.Plugin
 		{
 			// The previous tone-mapped result is freed on every call, so a pointer returned by an
 			// earlier call becomes invalid once this method runs again.
-			if (uy != null)
+			if (sDragoResult != null)
 			{
-				FreeImage_Unload(uy);
-				uy = null;
+				FreeImage_Unload(sDragoResult);
+				sDragoResult = null;
 			}
 			// The source bitmap is reused across calls and reallocated only when the requested
 			// size changes.
-			if (ux != null && (FreeImage_GetWidth(ux) != pWidth || FreeImage_GetHeight(ux) != pHeight))
+			if (sDragoSource != null && (FreeImage_GetWidth(sDragoSource) != pWidth || FreeImage_GetHeight(sDragoSource) != pHeight))
 			{
-				FreeImage_Unload(ux);
-				ux = null;
+				FreeImage_Unload(sDragoSource);
+				sDragoSource = null;
 			}
-			if (ux == null)
+			if (sDragoSource == null)
 			{
 				// FIT_RGBAF with 16 bytes per pixel matches four 32-bit float channels; the masks
 				// are unused for this type.
-				ux = FreeImage_AllocateT(FREE_IMAGE_TYPE.FIT_RGBAF, (int)pWidth, (int)pHeight, 16, 0u, 0u, 0u);
-				if (ux == null)
+				sDragoSource = FreeImage_AllocateT(FREE_IMAGE_TYPE.FIT_RGBAF, (int)pWidth, (int)pHeight, 16, 0u, 0u, 0u);
+				if (sDragoSource == null)
 				{
 					return null;
 				}
@@ -236,53 +236,53 @@ namespace Pelvitor.Plugin
 			ulong size = (ulong)(pWidth * pHeight * 4u) * 4ul;
 			// The copy assumes pData holds RGBA floats with the same row layout as the FreeImage
 			// bitmap; the return value of memcpy_s is ignored.
-			memcpy_s(FreeImage_GetBits(ux), size, pData, size);
-			uy = FreeImage_TmoDrago03(ux, pGamma, pExposure);
-			if (uy == null)
+			memcpy_s(FreeImage_GetBits(sDragoSource), size, pData, size);
+			sDragoResult = FreeImage_TmoDrago03(sDragoSource, pGamma, pExposure);
+			if (sDragoResult == null)
 			{
 				return null;
 			}
 			// The returned pointer is owned by the cached result bitmap and stays valid only until
 			// the next call to this method.
-			return FreeImage_GetBits(uy);
+			return FreeImage_GetBits(sDragoResult);
 		}
 
 		internal static void* ToneMapReinhard(float* pData, uint pWidth, uint pHeight, double pIntensity, double pContrast)
 		{
 			// Same ownership rule as the Drago path: the prior Reinhard result is released before
 			// a new one is made, so callers must not hold its pointer across calls.
-			if (uw != null)
+			if (sReinhardResult != null)
 			{
-				FreeImage_Unload(uw);
-				uw = null;
+				FreeImage_Unload(sReinhardResult);
+				sReinhardResult = null;
 			}
-			if (uv != null && (FreeImage_GetWidth(uv) != pWidth || FreeImage_GetHeight(uv) != pHeight))
+			if (sReinhardSource != null && (FreeImage_GetWidth(sReinhardSource) != pWidth || FreeImage_GetHeight(sReinhardSource) != pHeight))
 			{
-				FreeImage_Unload(uv);
-				uv = null;
+				FreeImage_Unload(sReinhardSource);
+				sReinhardSource = null;
 			}
-			if (uv == null)
+			if (sReinhardSource == null)
 			{
-				uv = FreeImage_AllocateT(FREE_IMAGE_TYPE.FIT_RGBAF, (int)pWidth, (int)pHeight, 16, 0u, 0u, 0u);
-				if (uv == null)
+				sReinhardSource = FreeImage_AllocateT(FREE_IMAGE_TYPE.FIT_RGBAF, (int)pWidth, (int)pHeight, 16, 0u, 0u, 0u);
+				if (sReinhardSource == null)
 				{
 					return null;
 				}
 			}
 			// Same byte count as the Drago path, 16 bytes per pixel.
 			ulong size = (ulong)(pWidth * pHeight * 4u) * 4ul;
-			memcpy_s(FreeImage_GetBits(uv), size, pData, size);
-			uw = FreeImage_TmoReinhard05(uv, pIntensity, pContrast);
-			if (uw == null)
+			memcpy_s(FreeImage_GetBits(sReinhardSource), size, pData, size);
+			sReinhardResult = FreeImage_TmoReinhard05(sReinhardSource, pIntensity, pContrast);
+			if (sReinhardResult == null)
 			{
 				return null;
 			}
-			return FreeImage_GetBits(uw);
+			return FreeImage_GetBits(sReinhardResult);
 		}
 
-		internal static FIBITMAP* ux;
-		internal static FIBITMAP* uy;
-		internal static FIBITMAP* uv;
-		internal static FIBITMAP* uw;
+		internal static FIBITMAP* sDragoSource;
+		internal static FIBITMAP* sDragoResult;
+		internal static FIBITMAP* sReinhardSource;
+		internal static FIBITMAP* sReinhardResult;
 	}
 }

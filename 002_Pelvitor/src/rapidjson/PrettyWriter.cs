@@ -1,7 +1,7 @@
 #pragma warning disable 109
 namespace rapidjson
 {
-    unsafe public partial struct cl
+    unsafe public partial struct PrettyWriter
     {
     }
 }

@@ -1,7 +1,7 @@
 #pragma warning disable 109
 namespace rapidjson
 {
-    unsafe public partial struct cq
+    unsafe public partial struct Writer
     {
     }
 }

@@ -1,7 +1,7 @@
 #pragma warning disable 109
 namespace std
 {
-    unsafe public partial struct bo
+    unsafe public partial struct basic_string
     {
     }
 }
