@@ -14,7 +14,7 @@ public unsafe class BridgeTests
         osg.Image* image = osg.Image.FromBitmap(new Bitmap(1, 2));
         for (int i = 0; i < 8; i++)
             image->data[i] = (byte)(i + 1);
-        Bitmap bitmap = new ImageImpl(bc.Wrap(image)).ToBitmap();
+        Bitmap bitmap = new ImageImpl(ImageHolder.Wrap(image)).ToBitmap();
         Assert.Equal(Color.FromArgb(4, 1, 2, 3).ToArgb(), bitmap.GetPixel(0, 1).ToArgb());
         Assert.Equal(Color.FromArgb(8, 5, 6, 7).ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
     }
@@ -25,7 +25,7 @@ public unsafe class BridgeTests
         osg.Image* image = osg.Image.FromBitmap(new Bitmap(1, 1));
         image->pixelFormat = 6410;
         image->bitsPerPixel = 16;
-        ImageImpl impl = new ImageImpl(bc.Wrap(image));
+        ImageImpl impl = new ImageImpl(ImageHolder.Wrap(image));
         Assert.Equal(32, impl.BitsPerPixel);
         Assert.Throws<Exception>(() => impl.ToBitmap());
     }
@@ -34,8 +34,8 @@ public unsafe class BridgeTests
     public void ImagesAreEqualByNativeImage()
     {
         osg.Image* image = osg.Image.FromBitmap(new Bitmap(2, 2));
-        ImageImpl a = new ImageImpl(bc.Wrap(image)), b = new ImageImpl(bc.Wrap(image));
-        ImageImpl other = new ImageImpl(bc.Wrap(osg.Image.FromBitmap(new Bitmap(2, 2))));
+        ImageImpl a = new ImageImpl(ImageHolder.Wrap(image)), b = new ImageImpl(ImageHolder.Wrap(image));
+        ImageImpl other = new ImageImpl(ImageHolder.Wrap(osg.Image.FromBitmap(new Bitmap(2, 2))));
         Assert.True(a.Equals(b));
         Assert.Equal(a.GetHashCode(), b.GetHashCode());
         Assert.False(a.Equals(other));
@@ -66,8 +66,8 @@ public unsafe class BridgeTests
     [InlineData(true, "stroke=\"#0000FF\" stroke-width=\"0.5\"")]
     public void SvgTakesLineOrOverrideStyle(bool pOverride, string pStyle)
     {
-        vl rep = new vl();
-        rep.lines.Add(new vl.Line { x1 = 1, y1 = 2, x2 = 3.5, y2 = 4, color = Color.Red, width = 2 });
+        VectorRep rep = new VectorRep();
+        rep.lines.Add(new VectorRep.Line { x1 = 1, y1 = 2, x2 = 3.5, y2 = 4, color = Color.Red, width = 2 });
         VectorImageImpl image = new VectorImageImpl(rep, 10, 20) { DefaultLineColor = Color.Blue, DefaultLineWidth = 0.5,
             OverrideLineColor = pOverride, OverrideLineWidth = pOverride };
         string path = Path.GetTempFileName();
@@ -81,7 +81,7 @@ public unsafe class BridgeTests
     [Fact]
     public void FailedSaveDeletesItsFile()
     {
-        VectorImageImpl image = new VectorImageImpl(new vl(), 10, 10);
+        VectorImageImpl image = new VectorImageImpl(new VectorRep(), 10, 10);
         image.Dispose();
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".svg");
         Assert.Throws<InvalidOperationException>(() => image.Save(path, VectorImageFormat.Svg));

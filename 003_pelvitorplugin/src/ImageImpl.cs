@@ -9,46 +9,46 @@ namespace pelvitor.plugin
 	// Holder for an osg::Image instance
 	public partial class ImageImpl : Pelvitor.Plugin.IImage, IDisposable
     {
-		private unsafe bc* mImpl;
+		private unsafe ImageHolder* mImpl;
 
 		public unsafe ImageImpl()
         {
             this.mImpl = null;
         }
 
-		public unsafe ImageImpl(bc* pImpl)
+		public unsafe ImageImpl(ImageHolder* pImpl)
         {
             this.mImpl = pImpl;
         }
 
 		private unsafe void ReleaseImpl()
 		{
-			bc* impl = this.mImpl;
+			ImageHolder* impl = this.mImpl;
 			if (impl != null)
 			{
 				// The first int of the native block holds the handle; zero means there is nothing
 				// to release.
-				uint handle = ((uint)(*((int*) impl)));
+				uint handle = (uint)impl->handle;
 				if (handle != 0)
 				{
-					Module1.dgx(handle);
+					Module1.ReleaseReference(handle);
                 }
-                *((int*) impl) = 0;
+                impl->handle = 0;
 				Module1.delete((void*)impl);
             }
         }
 
 		private unsafe void FinalizeImpl()
 		{
-			bc* impl = this.mImpl;
+			ImageHolder* impl = this.mImpl;
 			if (impl != null)
 			{
-				uint handle = ((uint)(*((int*) impl)));
+				uint handle = (uint)impl->handle;
 				if (handle != 0)
 				{
-					Module1.dgx(handle);
+					Module1.ReleaseReference(handle);
                 }
-                *((int*) impl) = 0;
+                impl->handle = 0;
 				Module1.delete((void*)impl);
             }
         }
@@ -83,7 +83,7 @@ namespace pelvitor.plugin
                 // With no native image the size reads as zero rather than failing.
                 if (image == null)
                     return 0;
-                return Module1.dij(image);
+                return Module1.ImageWidth(image);
 			}
         }
 
@@ -94,7 +94,7 @@ namespace pelvitor.plugin
 				osg.Image* image = getInternalImage();
                 if (image == null)
                     return 0;
-                return Module1.dik(image);
+                return Module1.ImageHeight(image);
 			}
         }
 
@@ -105,17 +105,18 @@ namespace pelvitor.plugin
 				osg.Image* image = getInternalImage();
                 if (image == null)
                     return 0;
-                // Format 6410 is reported as 32 bits per pixel instead of the value dim returns.
-                if (Module1.dil(image) == 6410)
+                // Format 6410 is reported as 32 bits per pixel instead of the value ImageBitsPerPixel
+                // returns.
+                if (Module1.ImagePixelFormat(image) == 6410)
                     return 32;
-                return (int)Module1.dim(image);
+                return (int)Module1.ImageBitsPerPixel(image);
 			}
         }
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual unsafe Boolean IsTransparent()
 		{
-			return (Boolean) Module1.dit(this.getInternalImage());
+			return Module1.IsImageTranslucent(this.getInternalImage());
         }
 
 		public virtual unsafe Bitmap ToBitmap()
@@ -126,7 +127,7 @@ namespace pelvitor.plugin
             {
                 return null;
             }
-            else if (Module1.dil(image) == 6408)
+            else if (Module1.ImagePixelFormat(image) == 6408)
             {
                 int x;
                 byte* pixel;
@@ -134,37 +135,37 @@ namespace pelvitor.plugin
                 int yOffset;
                 int offset;
                 Color color;
-                Bitmap bitmap = new Bitmap(Module1.dij(image), Module1.dik(image), PixelFormat.Format32bppArgb);
+                Bitmap bitmap = new Bitmap(Module1.ImageWidth(image), Module1.ImageHeight(image), PixelFormat.Format32bppArgb);
                 x = 0;
-                if (0 < Module1.dij(image))
+                if (0 < Module1.ImageWidth(image))
                 {
                     do
                     {
                         row = 0;
-                        if (0 < Module1.dik(image))
+                        if (0 < Module1.ImageHeight(image))
                         {
                             yOffset = -1;
                             do
                             {
                                 // The shift binds after the addition, so this is (width * row + x)
                                 // * 4, four bytes per pixel; width 10, row 2, x 3 gives byte 92.
-                                offset = Module1.dij(image) * row + x << 2;
-                                pixel = (byte*) (Module1.din(image) + offset);
+                                offset = Module1.ImageWidth(image) * row + x << 2;
+                                pixel = Module1.ImageData(image) + offset;
                                 // Source bytes are stored R, G, B, A, while FromArgb takes alpha
                                 // first.
-                                color = Color.FromArgb((int) *((byte*) (pixel + 3)), (int) *((byte*) (pixel)), (int) *((byte*) (pixel + 1)), (int) *((byte*) (pixel + 2)));
+                                color = Color.FromArgb(pixel[3], pixel[0], pixel[1], pixel[2]);
                                 // Height plus yOffset is height - 1 - row, so rows are flipped
                                 // vertically; with height 4, row 0 goes to y 3 and row 3 to y 0.
-                                bitmap.SetPixel(x, Module1.dik(image) + yOffset, color);
+                                bitmap.SetPixel(x, Module1.ImageHeight(image) + yOffset, color);
                                 row = row + 1;
                                 yOffset = yOffset - 1;
                             }
-                            while (row < Module1.dik(image));
+                            while (row < Module1.ImageHeight(image));
                         }
 
                         x = x + 1;
                     }
-                    while (x < Module1.dij(image));
+                    while (x < Module1.ImageWidth(image));
                 }
 
                 return bitmap;
@@ -177,7 +178,7 @@ namespace pelvitor.plugin
 
 		internal unsafe osg.Image* getInternalImage()
 		{
-			bc* impl = this.mImpl;
+			ImageHolder* impl = this.mImpl;
 			// No holder, or a holder whose handle is released, holds no image.
 			if (impl == null || impl->handle == 0)
 			{
@@ -189,13 +190,13 @@ namespace pelvitor.plugin
 		[HandleProcessCorruptedStateExceptions]
 		protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] Boolean pDisposing)
 		{
-            bc* impl;
+            ImageHolder* impl;
 			if (pDisposing)
 			{
 				impl = this.mImpl;
 				if (impl != null)
                 {
-                    Module1.ckx(impl);
+                    Module1.Destroy(impl);
                     Module1.delete((void*)impl);
                     this.mImpl = null;
                 }

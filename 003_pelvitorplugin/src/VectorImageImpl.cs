@@ -15,11 +15,11 @@ namespace pelvitor.plugin
         private double mDefaultLineWidth;
         private bool mOverrideLineColor;
         private bool mOverrideLineWidth;
-        private readonly vl mVectorRep;
+        private readonly VectorRep mVectorRep;
         private int mWidth;
         private int mHeight;
 
-        public VectorImageImpl(vl pVectorRep, int pWidth, int pHeight)
+        public VectorImageImpl(VectorRep pVectorRep, int pWidth, int pHeight)
         {
             mVectorRep = pVectorRep;
             mWidth = pWidth;
@@ -94,7 +94,7 @@ namespace pelvitor.plugin
             CultureInfo c = CultureInfo.InvariantCulture;
             StreamWriter writer = new StreamWriter(pStream, new UTF8Encoding(false), 1024, true);
             writer.WriteLine(string.Format(c, "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{0}\" height=\"{1}\">", mWidth, mHeight));
-            foreach (vl.Line line in mVectorRep.lines)
+            foreach (VectorRep.Line line in mVectorRep.lines)
             {
                 Color color = mOverrideLineColor ? mDefaultLineColor : line.color;
                 double width = mOverrideLineWidth ? mDefaultLineWidth : line.width;

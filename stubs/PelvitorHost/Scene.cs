@@ -73,7 +73,7 @@ namespace PelvitorHost
 			static unsafe IImage LoadImage(string pFileName)
 			{
 				using (var bitmap = new Bitmap(pFileName))
-					return new pelvitor.plugin.ImageImpl(bc.Wrap(osg.Image.FromBitmap(bitmap)));
+					return new pelvitor.plugin.ImageImpl(ImageHolder.Wrap(osg.Image.FromBitmap(bitmap)));
 			}
 		}
 	}

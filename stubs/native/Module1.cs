@@ -20,7 +20,7 @@ internal partial class Module1
     }
 
     // Releases the handle's reference; the image is freed when none is left.
-    internal static unsafe void dgx(uint pHandle)
+    internal static unsafe void ReleaseReference(uint pHandle)
     {
         lock (sReferences)
         {
@@ -36,17 +36,17 @@ internal partial class Module1
 
     internal static unsafe void delete(void* pBlock) { Marshal.FreeHGlobal((IntPtr)pBlock); }
 
-    internal static unsafe void ckx(bc* pHolder)
+    internal static unsafe void Destroy(ImageHolder* pHolder)
     {
         if (pHolder->handle != 0)
-            dgx((uint)pHolder->handle);
+            ReleaseReference((uint)pHolder->handle);
         pHolder->handle = 0;
     }
 
-    internal static unsafe int dij(osg.Image* pImage) { return pImage->width; }
-    internal static unsafe int dik(osg.Image* pImage) { return pImage->height; }
-    internal static unsafe int dil(osg.Image* pImage) { return pImage->pixelFormat; }
-    internal static unsafe uint dim(osg.Image* pImage) { return pImage->bitsPerPixel; }
-    internal static unsafe byte* din(osg.Image* pImage) { return pImage->data; }
-    internal static unsafe bool dit(osg.Image* pImage) { return pImage->translucent; }
+    internal static unsafe int ImageWidth(osg.Image* pImage) { return pImage->width; }
+    internal static unsafe int ImageHeight(osg.Image* pImage) { return pImage->height; }
+    internal static unsafe int ImagePixelFormat(osg.Image* pImage) { return pImage->pixelFormat; }
+    internal static unsafe uint ImageBitsPerPixel(osg.Image* pImage) { return pImage->bitsPerPixel; }
+    internal static unsafe byte* ImageData(osg.Image* pImage) { return pImage->data; }
+    internal static unsafe bool IsImageTranslucent(osg.Image* pImage) { return pImage->translucent; }
 }

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 
-public partial class vl : IDisposable
+public partial class VectorRep : IDisposable
 {
     public struct Line
     {
