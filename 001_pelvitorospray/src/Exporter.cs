@@ -91,15 +91,15 @@ namespace pelvitor.ospray
 
         public void UpdateViewCamera()
         {
-            ICamera p;
+            ICamera tCamera;
 
             // The camera assigned to the view takes precedence over the view's own camera.
             if (this.mView.AssignedCameraEntity != null)
-                p = this.mView.AssignedCameraEntity;
+                tCamera = this.mView.AssignedCameraEntity;
             else
-                p = this.mView.Camera;
+                tCamera = this.mView.Camera;
 
-            this.ExportCamera(p);
+            this.ExportCamera(tCamera);
         }
 
         public void UpdateLights()
@@ -115,32 +115,32 @@ namespace pelvitor.ospray
 
         public void UpdateAmbientLight()
         {
-            var p = ConvertAmbientLight(Color.White, this.mMain.GetLights().AmbientIntensity);
-            var x = this.mAmbientLightId;
+            var tLight = ConvertAmbientLight(Color.White, this.mMain.GetLights().AmbientIntensity);
+            var pLightId = this.mAmbientLightId;
             // An ID of 0 means no light exists yet. After the first call the same light is updated
             // in place.
-            if (x == 0)
-                this.mAmbientLightId = this.mOSPRay.CreateLight(p);
+            if (pLightId == 0)
+                this.mAmbientLightId = this.mOSPRay.CreateLight(tLight);
             else
-                this.mOSPRay.UpdateLight(x, p);
+                this.mOSPRay.UpdateLight(pLightId, tLight);
         }
 
         public void UpdateSunLight(System.Drawing.Color pColor, double pIntensity, double pAzimuth, double pAltitude)
         {
-            var p = ConvertSunLight(pColor, pIntensity, pAzimuth, pAltitude);
-            var x = this.mSunLightId;
-            if (x == 0)
-                this.mSunLightId = this.mOSPRay.CreateLight(p);
+            var tLight = ConvertSunLight(pColor, pIntensity, pAzimuth, pAltitude);
+            var pLightId = this.mSunLightId;
+            if (pLightId == 0)
+                this.mSunLightId = this.mOSPRay.CreateLight(tLight);
             else
-                this.mOSPRay.UpdateLight(x, p);
+                this.mOSPRay.UpdateLight(pLightId, tLight);
         }
 
         public void RemoveSunLight()
         {
-            var x = this.mSunLightId;
-            if (x != 0)
+            var pLightId = this.mSunLightId;
+            if (pLightId != 0)
             {
-                this.mOSPRay.EraseLight(x);
+                this.mOSPRay.EraseLight(pLightId);
                 this.mSunLightId = 0;
             }
         }
@@ -188,36 +188,36 @@ namespace pelvitor.ospray
             if (!String.IsNullOrEmpty(pName))
             {
                 /* Main material */
-                var x = new MaterialData { Name = pName, IsRoomMaterial = false };
-                long p = 0;
-                // When TryGetValue fails it sets p to 0, so only materials already in the cache
+                var pCachedMaterial = new MaterialData { Name = pName, IsRoomMaterial = false };
+                long tMatId = 0;
+                // When TryGetValue fails it sets tMatId to 0, so only materials already in the cache
                 // are updated. Materials that were never exported are left alone, and the update
                 // reuses the ID the scene already holds.
-                if (this.mMaterialCache.TryGetValue(x, out p) || p != 0)
+                if (this.mMaterialCache.TryGetValue(pCachedMaterial, out tMatId) || tMatId != 0)
                 {
-                    var pMat = this.mMain.GetMaterials().GetMaterial(pName);
-                    if (pMat != null)
+                    var pDbMat = this.mMain.GetMaterials().GetMaterial(pName);
+                    if (pDbMat != null)
                     {
-                        var y = ConvertMaterial(pMat, false);
-                        if (y != null)
-                            this.mOSPRay.UpdateMaterial(p, y);
+                        var pMat = ConvertMaterial(pDbMat, false);
+                        if (pMat != null)
+                            this.mOSPRay.UpdateMaterial(tMatId, pMat);
                     }
                 }
 
                 /* Room material */
-                p = 0;
+                tMatId = 0;
                 // The room and non-room variants of a material are cached under separate keys,
                 // because room layers force thin glass. Both variants must be refreshed so they
                 // stay consistent.
-                x.IsRoomMaterial = true;
-                if (this.mMaterialCache.TryGetValue(x, out p) || p != 0)
+                pCachedMaterial.IsRoomMaterial = true;
+                if (this.mMaterialCache.TryGetValue(pCachedMaterial, out tMatId) || tMatId != 0)
                 {
-                    var pMat = this.mMain.GetMaterials().GetMaterial(pName);
-                    if (pMat != null)
+                    var pDbMat = this.mMain.GetMaterials().GetMaterial(pName);
+                    if (pDbMat != null)
                     {
-                        var y = ConvertMaterial(pMat, true);
-                        if (y != null)
-                            this.mOSPRay.UpdateMaterial(p, y);
+                        var pMat = ConvertMaterial(pDbMat, true);
+                        if (pMat != null)
+                            this.mOSPRay.UpdateMaterial(tMatId, pMat);
                     }
                 }
             }
@@ -372,12 +372,12 @@ namespace pelvitor.ospray
 
         private void ExportPicture(PictureDrawable pPicture)
         {
-            var x = pPicture.Drawable;
-            if (x != null && x.Image != null)
+            var tPicture = pPicture.Drawable;
+            if (tPicture != null && tPicture.Image != null)
             {
                 /* Create material */
                 long tMatId = -1;
-                var pPictureMat = new PictureMaterialData { Image = x.Image, Transparent = x.Transparent };
+                var pPictureMat = new PictureMaterialData { Image = tPicture.Image, Transparent = tPicture.Transparent };
                 // Pictures with the same image and the same transparency setting share one
                 // material.
                 if (!this.mPictureMaterialCache.TryGetValue(pPictureMat, out tMatId))
@@ -442,12 +442,12 @@ namespace pelvitor.ospray
 
                     /* Create instance */
                     // Create UCS matrix
-                    var tU = x.U.ToVec3d();
-                    var tV = x.V.ToVec3d();
+                    var tU = tPicture.U.ToVec3d();
+                    var tV = tPicture.V.ToVec3d();
                     // W is the picture normal, taken from U×V. U and V keep their lengths, so the
                     // quad takes the picture's size.
                     var tW = tU.CrossProduct(tV);
-                    var tO = x.Origin.ToVec3d();
+                    var tO = tPicture.Origin.ToVec3d();
                     var tUCS = new GeMatrix(tU, tV, tW, tO);
 
                     // Apply
@@ -467,31 +467,29 @@ namespace pelvitor.ospray
 
         private void ExportPolylines(PolylineDrawable pPolyline)
         {
-            var x = pPolyline.Drawable;
-            if (x == null)
+            var tPolylines = pPolyline.Drawable;
+            if (tPolylines == null)
                 return;
 
-            long tMatId = this.GetOrCreateColorMaterial(x.Color);
-
-            x = pPolyline.Drawable;
+            long tMatId = this.GetOrCreateColorMaterial(tPolylines.Color);
 
             /* Get lists with topology */
-            var pLengths = x.Lengths;
+            var pLengths = tPolylines.Lengths;
 
             /* Get vertices */
-            var pVertices = x.Vertices;
+            var pVertices = tPolylines.Vertices;
 
             /* For all polylines which are not part of the system lights */
-            if (String.Compare("*ADSK_SYSTEM_LIGHTS", x.Layer) == 0)
+            if (String.Compare("*ADSK_SYSTEM_LIGHTS", tPolylines.Layer) == 0)
                 return;
 
             var tOffset = 0;
             // Lengths holds the vertex count of each strip, and Vertices holds all strips back to
             // back. tOffset walks through that shared array, so the sum of Lengths must not exceed
             // the number of vertices, or the indexing runs past the end.
-            for (int p = 0; p < pLengths.Length; p++)
+            for (int s = 0; s < pLengths.Length; s++)
             {
-                int tVertCount = pLengths[p];
+                int tVertCount = pLengths[s];
 
                 var pPolylineVertices = new GeVec3f[tVertCount];
                 for (int i = 0; i < tVertCount; ++i)
@@ -504,7 +502,7 @@ namespace pelvitor.ospray
                 // floored at 0.00005. For example, a width of 0.002 and a factor of 2 give a
                 // radius of 0.002. Zero or negative widths fall back to the floor, so every strip
                 // keeps a positive radius.
-                var tRadius = this.mPolylineWidthFactor * 0.5 * ((x.LineWidth > 0.00005) ? x.LineWidth : 0.00005);
+                var tRadius = this.mPolylineWidthFactor * 0.5 * ((tPolylines.LineWidth > 0.00005) ? tPolylines.LineWidth : 0.00005);
                 this.mOSPRay.CreateStreamLines(pPolylineVertices.ToFloatArray(), tMatId, (float)tRadius);
 
                 tOffset += tVertCount;
@@ -745,13 +743,13 @@ namespace pelvitor.ospray
             if (pMatrix == null)
                 return null;
 
-            var c = new TextureTransform();
+            var tTransform = new TextureTransform();
 
             GeVec3d sc;
             GeQuat sr;
             GeVec3d t;
-            GeQuat p;
-            pMatrix.Decompose(out t, out sr, out sc, out p);
+            GeQuat so;
+            pMatrix.Decompose(out t, out sr, out sc, out so);
 
             /* Get angles */
             double a1, a2, ax, ay, az;
@@ -764,14 +762,14 @@ namespace pelvitor.ospray
                 a1 = Math.PI * 2.0 - a1;
 
             // Compute rotation angle about Z
-            p.GetRotate(out a2, out ax, out ay, out az);
+            so.GetRotate(out a2, out ax, out ay, out az);
 
             // Reverse direction
             if (az > 0.0)
                 a2 = Math.PI * 2.0 - a2;
 
-            c.Offset.x = (float)t.x;
-            c.Offset.y = (float)t.y;
+            tTransform.Offset.x = (float)t.x;
+            tTransform.Offset.y = (float)t.y;
 
             // d is the difference between the scale-rotation angle and the rotation angle. When d
             // is close to 90° or 270° (within 0.1 rad), the texture is turned a quarter, so the X
@@ -780,18 +778,18 @@ namespace pelvitor.ospray
             if (Math.Abs(d - (Math.PI / 2.0)) < 0.1 ||
                 Math.Abs(d - (Math.PI * 1.5)) < 0.1)
             {
-                c.Scale.x = (float)sc.y;
-                c.Scale.y = (float)sc.x;
+                tTransform.Scale.x = (float)sc.y;
+                tTransform.Scale.y = (float)sc.x;
             }
             else
             {
-                c.Scale.x = (float)sc.x;
-                c.Scale.y = (float)sc.y;
+                tTransform.Scale.x = (float)sc.x;
+                tTransform.Scale.y = (float)sc.y;
             }
 
-            c.Rotation = (float)a1;
+            tTransform.Rotation = (float)a1;
 
-            return c;
+            return tTransform;
         }
 
         private struct MeshDrawable
@@ -838,18 +836,18 @@ namespace pelvitor.ospray
 
             if (lights != null)
             {
-                foreach (ILight l in lights)
+                foreach (ILight pLight in lights)
                 {
-                    var x = ConvertLight(l, this.mScaleFactor);
-                    if (x != null)
-                        this.mLights.Add(this.mOSPRay.CreateLight(x));
+                    var tLight = ConvertLight(pLight, this.mScaleFactor);
+                    if (tLight != null)
+                        this.mLights.Add(this.mOSPRay.CreateLight(tLight));
                 }
             }
         }
 
         public static Light ConvertAmbientLight(Color pColor, double pIntensity)
         {
-            var x = new Light()
+            var tLight = new Light()
             {
                 Type = LightType.Ambient,
                 Color = new Vector3f()
@@ -861,50 +859,46 @@ namespace pelvitor.ospray
                 Intensity = (float)pIntensity,
             };
 
-            return x;
+            return tLight;
         }
 
         public static Light ConvertSunLight(Color pColor, double pIntensity, double pAzimuth, double pAltitude)
         {
-            var x = new Light()
+            var tLight = new Light()
             {
                 Type = LightType.Directional,
             };
 
-            x.Color = pColor.ToVector3f();
-            x.Intensity = (float)pIntensity;
+            tLight.Color = pColor.ToVector3f();
+            tLight.Intensity = (float)pIntensity;
 
             var tDir = new GeVec3d(0, 1, 0);
             // Start from +Y, tilt it up about X by the altitude, then swing it about -Z by the
             // azimuth. For example, an altitude of 90 gives a vertical vector, whatever the
             // azimuth.
-            var tSum = GeMatrix.Rotate((pAltitude / 180.0) * Math.PI, 1, 0, 0);
-            var tDir2 = tSum.Transform(tDir);
-            tDir = tDir2;
+            tDir = GeMatrix.Rotate((pAltitude / 180.0) * Math.PI, 1, 0, 0).Transform(tDir);
 
-            var tSum2 = GeMatrix.Rotate((pAzimuth / 180.0) * Math.PI, 0, 0, -1);
-            var tDir3 = tSum2.Transform(tDir2);
-            tDir = tDir3;
+            tDir = GeMatrix.Rotate((pAzimuth / 180.0) * Math.PI, 0, 0, -1).Transform(tDir);
             // This vector points toward the sun. The light direction is the way the light travels,
             // so it is negated.
             tDir = -tDir;
 
-            x.Position = new Vector3f
+            tLight.Position = new Vector3f
             {
                 x = 0.0f,
                 y = 0.0f,
                 z = 0.0f,
             };
-            x.Direction = new Vector3f
+            tLight.Direction = new Vector3f
             {
                 x = (float)tDir.x,
                 y = (float)tDir.y,
                 z = (float)tDir.z,
             };
             // The sun's apparent size in degrees. It gives the soft shadow edge.
-            x.Size = 0.53f;
+            tLight.Size = 0.53f;
 
-            return x;
+            return tLight;
         }
 
         private static LightType ConvertLightType(Pelvitor.Plugin.LightType pType)
@@ -957,12 +951,12 @@ namespace pelvitor.ospray
                 return 0x80004004;
 
             /* Export drawables */
-            foreach (var x in pMeshes)
-                this.ExportMesh(x);
-            foreach (var x in pPictures)
-                this.ExportPicture(x);
-            foreach (var x in pPolylines)
-                this.ExportPolylines(x);
+            foreach (var tMesh in pMeshes)
+                this.ExportMesh(tMesh);
+            foreach (var tPicture in pPictures)
+                this.ExportPicture(tPicture);
+            foreach (var tPolylines in pPolylines)
+                this.ExportPolylines(tPolylines);
 
             this.CreateMeshInstances();
 
@@ -1074,27 +1068,27 @@ namespace pelvitor.ospray
             if (!pLight.On)
                 return null;
 
-            var x = new Light()
+            var tLight = new Light()
             {
                 Type = ConvertLightType(pLight.Type),
                 Name = pLight.Name,
             };
 
-            x.Color = pLight.Color.ToVector3f();
-            x.Intensity = (float)pLight.Intensity;
+            tLight.Color = pLight.Color.ToVector3f();
+            tLight.Intensity = (float)pLight.Intensity;
 
             var tPos = pLight.Position;
-            x.Position = new Vector3f
+            tLight.Position = new Vector3f
             {
                 x = (float)(tPos.x * pScaleFactor),
                 y = (float)(tPos.y * pScaleFactor),
                 z = (float)(tPos.z * pScaleFactor),
             };
-            x.Direction = OspRayModule.ToVector3f(pLight.Direction);
-            x.OpeningAngle = (float)pLight.OpeningAngle;
-            x.PenumbraAngle = (float)pLight.PenumbraAngle;
+            tLight.Direction = OspRayModule.ToVector3f(pLight.Direction);
+            tLight.OpeningAngle = (float)pLight.OpeningAngle;
+            tLight.PenumbraAngle = (float)pLight.PenumbraAngle;
 
-            return x;
+            return tLight;
         }
 
         /* Private members */

@@ -173,22 +173,13 @@ namespace pelvitor.ospray {
                         mExporter.UpdateAmbientLight();
 
                         // enable HDRI ?
-                        double hdriPower = mHDRIPower;
-                        string hdriFile = mHDRIFile;
-                        bool hdriEnabled = mHDRIEnabled;
-                        mExporter.UpdateHDRILight(hdriEnabled, hdriFile, hdriPower);
+                        mExporter.UpdateHDRILight(mHDRIEnabled, mHDRIFile, mHDRIPower);
 
                         // enable sun?
-                        bool sunEnabled = mSunEnabled;
                         // The sun is only added when enabled; there is no RemoveSunLight call here
                         // because the scene was just exported from scratch.
-                        if (sunEnabled) {
-                            Color sunColor = mSunColor;
-                            double sunAltitude = mSunAltitude;
-                            double sunAzimuth = mSunAzimuth;
-                            double sunPower = mSunPower;
-
-                            mExporter.UpdateSunLight(sunColor, sunPower, sunAzimuth, sunAltitude);
+                        if (mSunEnabled) {
+                            mExporter.UpdateSunLight(mSunColor, mSunPower, mSunAzimuth, mSunAltitude);
                         }
 
                         ospray.SetRenderResolution(pWidth, pHeight);
@@ -272,18 +263,13 @@ namespace pelvitor.ospray {
             // Keys are compared exactly and are case sensitive; an unknown key returns null.
             if (pKey.Equals("ospray:Basic:Priority")) // low priority for ospray
             {
-                bool low = mLowPriority;
-                return new BoolPropertyValue(low);
+                return new BoolPropertyValue(mLowPriority);
             } else if (pKey.Equals("ospray:Basic:StoppingCondition")) // when to stop rendering
 	        {
-                QualityStoppingCondition condition = mStoppingCondition;
-
-                return GetChoicePropValue(condition);
+                return GetChoicePropValue(mStoppingCondition);
             } else if (pKey.Equals("ospray:Bg:Type")) // background
             {
-                BackgroundType type = mBGType;
-
-                return GetChoicePropValue(type);
+                return GetChoicePropValue(mBGType);
             } else if (pKey.Equals("ospray:Bg:Color")) // background color
             {
                 return new ColorPropertyValue(mBGColor);
@@ -292,77 +278,56 @@ namespace pelvitor.ospray {
                 return new StringPropertyValue(mBGPanoImgFile);
             } else if (pKey.Equals("ospray:Light:HDRI:Enabled")) // hdri light enabled?
             {
-                bool enable = mHDRIEnabled;
-                return new BoolPropertyValue(enable);
+                return new BoolPropertyValue(mHDRIEnabled);
             } else if (pKey.Equals("ospray:Light:HDRI:File")) // hdri file
             {
                 return new StringPropertyValue(mHDRIFile);
             } else if (pKey.Equals("ospray:Light:HDRI:Power")) // hdri power
             {
-                double power = mHDRIPower;
-                return new DoublePropertyValue(power);
+                return new DoublePropertyValue(mHDRIPower);
             } else if (pKey.Equals("ospray:SunEnabled")) // sun enabled?
             {
-                bool enable = mSunEnabled;
-                return new BoolPropertyValue(enable);
+                return new BoolPropertyValue(mSunEnabled);
             } else if (pKey.Equals("ospray:SunColor")) // sun color
             {
                 return new ColorPropertyValue(mSunColor);
             } else if (pKey.Equals("ospray:SunPower")) // sun power
             {
-                double power = mSunPower;
-                return new DoublePropertyValue(power);
+                return new DoublePropertyValue(mSunPower);
             } else if (pKey.Equals("ospray:Azimuth")) // sun azimuth
             {
-                double azimuth = mSunAzimuth;
-                return new DoublePropertyValue(azimuth);
+                return new DoublePropertyValue(mSunAzimuth);
             } else if (pKey.Equals("ospray:Altitude")) // sun altitude
             {
-                double altitude = mSunAltitude;
-                return new DoublePropertyValue(altitude);
+                return new DoublePropertyValue(mSunAltitude);
             } else if (pKey.Equals("ospray:Basic:RayDepth")) // ray path depth
             {
                 return new IntPropertyValue(mRenderSettings.PathtracingDepth);
             } else if (pKey.Equals("ospray:Output:HDR")) // enable hdr response correction?
             {
                 // The HDR option is stored inverted: HDR output on means tone mapping off.
-                bool enabled = !mTMEnabled;
-                return new BoolPropertyValue(enabled);
+                return new BoolPropertyValue(!mTMEnabled);
             } else if (pKey.Equals("ospray:TM:Method")) // tone mapping method
             {
-                ToneMappingOperator method = mTMType;
-
-                return GetChoicePropValue(method);
+                return GetChoicePropValue(mTMType);
             } else if (pKey.Equals("ospray:TM:DragoGamma")) // tm drago gamma
             {
-                double drago_gamma = mTMDragoGamma;
-
-                return new DoublePropertyValue(drago_gamma);
+                return new DoublePropertyValue(mTMDragoGamma);
             } else if (pKey.Equals("ospray:TM:DragoExposure")) // tm drago exposure
             {
-                double drago_exposure = mTMDragoExposure;
-
-                return new DoublePropertyValue(drago_exposure);
+                return new DoublePropertyValue(mTMDragoExposure);
             } else if (pKey.Equals("ospray:TM:ReinhardIntensity")) // tm reinhard intensity
             {
-                double reinhard_intensity = mTMReinhardIntensity;
-
-                return new DoublePropertyValue(reinhard_intensity);
+                return new DoublePropertyValue(mTMReinhardIntensity);
             } else if (pKey.Equals("ospray:TM:ReinhardContrast")) // tm reinhard contrast
             {
-                double reinhard_contrast = mTMReinhardContrast;
-
-                return new DoublePropertyValue(reinhard_contrast);
+                return new DoublePropertyValue(mTMReinhardContrast);
             } else if (pKey.Equals("ospray:Lines:Enabled")) // curve rendering enabled?
             {
-                bool enabled = mPolylineRenderingEnabled;
-
-                return new BoolPropertyValue(enabled);
+                return new BoolPropertyValue(mPolylineRenderingEnabled);
             } else if (pKey.Equals("ospray:Lines:WidthFactor")) // polyline width factor
             {
-                double width = mPolylineWidthFactor;
-
-                return new DoublePropertyValue(width);
+                return new DoublePropertyValue(mPolylineWidthFactor);
             }
 
             return null;
@@ -416,32 +381,25 @@ namespace pelvitor.ospray {
                 }
             } else if (pKey.Equals("ospray:Bg:Color")) // background color
             {
-                Color color = ((ColorPropertyValue) pValue).Value;
-                BGColor = color;
+                BGColor = ((ColorPropertyValue)pValue).Value;
             } else if (pKey.Equals("ospray:Bg:Pano")) // background panorama file
             {
-                string file = ((StringPropertyValue) pValue).Value;
-                BGPanoImgFile = file;
+                BGPanoImgFile = ((StringPropertyValue)pValue).Value;
             } else if (pKey.Equals("ospray:Light:HDRI:Enabled")) // hdri light enabled?
             {
-                bool enable = ((BoolPropertyValue) pValue).Value;
-                HDRIEnabled = enable;
+                HDRIEnabled = ((BoolPropertyValue)pValue).Value;
             } else if (pKey.Equals("ospray:Light:HDRI:File")) // hdri file
             {
-                string file = ((StringPropertyValue) pValue).Value;
-                HDRIFile = file;
+                HDRIFile = ((StringPropertyValue)pValue).Value;
             } else if (pKey.Equals("ospray:Light:HDRI:Power")) // hdri power
             {
-                double power = ((DoublePropertyValue) pValue).Value;
-                HDRIPower = power;
+                HDRIPower = ((DoublePropertyValue)pValue).Value;
             } else if (pKey.Equals("ospray:SunEnabled")) // sun enabled?
             {
-                bool enable = ((BoolPropertyValue) pValue).Value;
-                SunEnabled = enable;
+                SunEnabled = ((BoolPropertyValue)pValue).Value;
             } else if (pKey.Equals("ospray:SunColor")) // sun color
             {
-                Color color = ((ColorPropertyValue) pValue).Value;
-                SunColor = color;
+                SunColor = ((ColorPropertyValue)pValue).Value;
             } else if (pKey.Equals("ospray:SunPower")) // sun power
             {
                 double power = ((DoublePropertyValue) pValue).Value;
@@ -485,30 +443,22 @@ namespace pelvitor.ospray {
                     mTMType = ToneMappingOperator.Reinhard05;
             } else if (pKey.Equals("ospray:TM:DragoGamma")) // tm drago gamma
             {
-                double drago_gamma = ((DoublePropertyValue)pValue).Value;
-                mTMDragoGamma = drago_gamma;
+                mTMDragoGamma = ((DoublePropertyValue)pValue).Value;
             } else if (pKey.Equals("ospray:TM:DragoExposure")) // tm drago exposure
             {
-                double drago_exposure = ((DoublePropertyValue)pValue).Value;
-                mTMDragoExposure = drago_exposure;
+                mTMDragoExposure = ((DoublePropertyValue)pValue).Value;
             } else if (pKey.Equals("ospray:TM:ReinhardIntensity")) // tm reinhard intensity
             {
-                double reinhard_intensity = ((DoublePropertyValue)pValue).Value;
-                mTMReinhardIntensity = reinhard_intensity;
+                mTMReinhardIntensity = ((DoublePropertyValue)pValue).Value;
             } else if (pKey.Equals("ospray:TM:ReinhardContrast")) // tm reinhard contrast
             {
-                double reinhard_contrast = ((DoublePropertyValue)pValue).Value;
-                mTMReinhardContrast = reinhard_contrast;
+                mTMReinhardContrast = ((DoublePropertyValue)pValue).Value;
             } else if (pKey.Equals("ospray:Lines:Enabled")) // curve rendering enabled?
             {
-                bool enabled = ((BoolPropertyValue)pValue).Value;
-
-                PolylineRenderingEnabled = enabled;
+                PolylineRenderingEnabled = ((BoolPropertyValue)pValue).Value;
             } else if (pKey.Equals("ospray:Lines:WidthFactor")) // polyline width factor
             {
-                double width = ((DoublePropertyValue)pValue).Value;
-
-                PolylineWidthFactor = width;
+                PolylineWidthFactor = ((DoublePropertyValue)pValue).Value;
             }
         }
 
@@ -518,32 +468,31 @@ namespace pelvitor.ospray {
         public virtual PropertyState GetPropertyState(string pKey) {
             // Each flag is true when the related group is inactive, so its controls should be
             // greyed out.
-            bool bgColor = mBGType != BackgroundType.Color;
-            bool bgPano = mBGType != BackgroundType.Panorama;
-            bool bgSun = !mSunEnabled;
-            bool bgHDRI = !mHDRIEnabled;
+            bool noColorBg = mBGType != BackgroundType.Color;
+            bool noPanoBg = mBGType != BackgroundType.Panorama;
+            bool sunOff = !mSunEnabled;
+            bool hdriOff = !mHDRIEnabled;
 
-            bool bgSunoff = (bgColor && pKey.Equals("ospray:Bg:Color"));
-            bool bgPanooff = (bgPano && pKey.Equals("ospray:Bg:Pano"));
+            bool colorKeyOff = (noColorBg && pKey.Equals("ospray:Bg:Color"));
+            bool panoKeyOff = (noPanoBg && pKey.Equals("ospray:Bg:Pano"));
             // Sun controls are disabled while the sun is off.
-            bool bgSunoffsun = (bgSun && (pKey.Equals("ospray:SunColor") || pKey.Equals("ospray:SunPower") || pKey.Equals("ospray:Azimuth") || pKey.Equals("ospray:Altitude")));
+            bool sunKeyOff = (sunOff && (pKey.Equals("ospray:SunColor") || pKey.Equals("ospray:SunPower") || pKey.Equals("ospray:Azimuth") || pKey.Equals("ospray:Altitude")));
             // HDRI file and power are disabled while HDRI is off.
-            bool bgSunoffhdri = (bgHDRI && (pKey.Equals("ospray:Light:HDRI:File") || pKey.Equals("ospray:Light:HDRI:Power")));
-            bool bgLightsOff = bgSunoff || bgPanooff || bgSunoffsun || bgSunoffhdri;
+            bool hdriKeyOff = (hdriOff && (pKey.Equals("ospray:Light:HDRI:File") || pKey.Equals("ospray:Light:HDRI:Power")));
+            bool bgLightsOff = colorKeyOff || panoKeyOff || sunKeyOff || hdriKeyOff;
 
             bool off;
             if (mTMEnabled) {
                 // Drago parameters are disabled unless Drago is the chosen operator; Reinhard
                 // parameters likewise.
-                bool bDoff = bgLightsOff || ((mTMType != ToneMappingOperator.Drago03) && (pKey.Equals("ospray:TM:DragoGamma") || pKey.Equals("ospray:TM:DragoExposure")));
-                bool bRoff = (mTMType != ToneMappingOperator.Reinhard05) && (pKey.Equals("ospray:TM:ReinhardIntensity") || pKey.Equals("ospray:TM:ReinhardContrast"));
-                off = bDoff || bRoff;
+                bool dragoOff = bgLightsOff || ((mTMType != ToneMappingOperator.Drago03) && (pKey.Equals("ospray:TM:DragoGamma") || pKey.Equals("ospray:TM:DragoExposure")));
+                bool reinhardOff = (mTMType != ToneMappingOperator.Reinhard05) && (pKey.Equals("ospray:TM:ReinhardIntensity") || pKey.Equals("ospray:TM:ReinhardContrast"));
+                off = dragoOff || reinhardOff;
             }
             else {
                 // With tone mapping off, the whole TM group is disabled along with any light or
                 // background controls that are off.
-                bool enmOff = bgLightsOff || pKey.Equals("ospray:TM");
-                off = enmOff;
+                off = bgLightsOff || pKey.Equals("ospray:TM");
             }
 
             return off == false ? PropertyState.Default : PropertyState.Disabled;
