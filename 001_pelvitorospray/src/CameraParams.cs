@@ -7,9 +7,6 @@ namespace pelvitor.ospray
     using System.Runtime.Serialization;
     using System.Xml.Serialization;
 
-    using CooperLib.Primitives;
-    using CooperLib.Buffers;
-
     /// <summary>
     /// Sent to the renderer as a data contract, so renaming or removing a field breaks callers
     /// built against the old shape.

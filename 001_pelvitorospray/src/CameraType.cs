@@ -3,9 +3,6 @@ namespace pelvitor.ospray
     using System.Windows.Forms;
     using System.Windows.Media.Media3D;
 
-    using CooperLib.Primitives;
-    using CooperLib.Buffers;
-
     /// <summary>
     /// Appending keeps existing numeric values stable for stored or serialized data.
     /// </summary>

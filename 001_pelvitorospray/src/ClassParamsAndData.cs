@@ -2,9 +2,6 @@ namespace pelvitor.ospray
 {
     using System.ServiceModel;
 
-    using CooperLib.Primitives;
-    using CooperLib.Buffers;
-
     /// <summary>
     /// Clamp is pinned to zero as the default value of an unset field.
     /// </summary>

@@ -6,8 +6,6 @@ namespace pelvitor.ospray
     using System.Xml.Serialization;
     using System.Runtime.InteropServices;
 
-    using CooperLib.Primitives;
-    using CooperLib.Buffers;
     using System.Windows;
 
     /// <summary>

@@ -5,9 +5,6 @@ namespace pelvitor.ospray
     using System.ServiceModel;
     using System.Xml.Serialization;
 
-    using CooperLib.Primitives;
-    using CooperLib.Buffers;
-
     /// <summary>
     /// Member order sets the underlying values, so insert new members only at the end.
     /// </summary>

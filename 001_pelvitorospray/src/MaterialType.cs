@@ -5,9 +5,6 @@ namespace pelvitor.ospray
     using System.ServiceModel;
     using System.Xml.Serialization;
 
-    using CooperLib.Primitives;
-    using CooperLib.Buffers;
-
     /// <summary>
     /// Values are serialized by name or number, so reordering changes what existing clients send.
     /// </summary>

@@ -5,9 +5,6 @@ namespace pelvitor.ospray
     using System.ServiceModel;
     using System.Xml.Serialization;
 
-    using CooperLib.Primitives;
-    using CooperLib.Buffers;
-
     /// <summary>
     /// Formats ending in 32F hold floats per channel. The others hold bytes, so buffer size depends
     /// on this value.
