@@ -69,7 +69,7 @@ namespace PelvitorHost
 				throw new NotSupportedException();
 			}
 
-			// The host hands images to plug-ins as its native image behind part 003's ImageImpl.
+			// The host hands images to plug-ins as its native image behind the plug-in's ImageImpl.
 			static unsafe IImage LoadImage(string pFileName)
 			{
 				using (var bitmap = new Bitmap(pFileName))

@@ -1,4 +1,4 @@
-// Stand-in for the host's native image calls that part 003 makes through Module1.
+// Stand-in for the host's native image calls that pelvitor.plugin's ImageImpl makes through Module1.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
