@@ -12,16 +12,16 @@ public class JobTests
 {
     static string TempFile() { return Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()); }
 
-    unsafe delegate void LightWriter(OsprayJsonWriter* json, Light pLight, string pId);
+    delegate void LightWriter(OsprayJsonWriter json, Light pLight, string pId);
 
     // Runs the private ExportLight on one light; gives back what it wrote ("" for nothing).
-    static unsafe string WriteLight(Light pLight)
+    static string WriteLight(Light pLight)
     {
         var file = TempFile();
         var writer = new OsprayJsonWriter(file);
         var exportLight = (LightWriter)System.Delegate.CreateDelegate(typeof(LightWriter), new JobExporter(null),
             typeof(JobExporter).GetMethod("ExportLight", BindingFlags.NonPublic | BindingFlags.Instance));
-        exportLight(&writer, pLight, "l1");
+        exportLight(writer, pLight, "l1");
         writer.Close();
         var text = File.ReadAllText(file);
         File.Delete(file);

@@ -22,61 +22,60 @@ namespace pelvitor.ospray
 		/// Writes the scene of the selected view as an OSPRay job file: camera, render settings,
 		/// lights, materials, meshes and their instances.
 		/// </summary>
-		public unsafe void Export(string pFileName) {
+		public void Export(string pFileName) {
 			IView view = mMain.GetViews().getView(mMain.GetViews().SelectedView);
-			OsprayJsonWriter writer = new OsprayJsonWriter(pFileName);
-			OsprayJsonWriter* json = &writer;
+			OsprayJsonWriter json = new OsprayJsonWriter(pFileName);
 			try {
-				json->BeginObject(null);
+				json.BeginObject(null);
 				// The camera assigned to the view takes precedence over the view's own camera.
 				ExportCamera(json, view.AssignedCameraEntity != null ? view.AssignedCameraEntity : view.Camera);
 				ExportRenderer(json, view);
 				ExportLights(json);
 				ExportMeshes(json);
-				json->EndObject();
+				json.EndObject();
 			}
 			finally {
-				json->Close();
+				json.Close();
 			}
 		}
 		
-		private unsafe void ExportCamera(OsprayJsonWriter* json, ICamera pCamera) {
+		private void ExportCamera(OsprayJsonWriter json, ICamera pCamera) {
 			GeVec3d eye, target, up;
 			pCamera.GetLookAt(out eye, out target, out up);
 			
-			json->BeginObject("camera");
-			json->Write("position", OspRayModule.ToVector3f(eye));
-			json->Write("direction", OspRayModule.ToVector3f(target - eye));
-			json->Write("up", OspRayModule.ToVector3f(up));
+			json.BeginObject("camera");
+			json.Write("position", OspRayModule.ToVector3f(eye));
+			json.Write("direction", OspRayModule.ToVector3f(target - eye));
+			json.Write("up", OspRayModule.ToVector3f(up));
 			if (pCamera.Projection == CameraProjection.Orthographic) {
-				json->Write("type", "orthographic");
-				json->Write("height", 2.0 * pCamera.YMag);
+				json.Write("type", "orthographic");
+				json.Write("height", 2.0 * pCamera.YMag);
 			} else {
-				json->Write("type", "perspective");
-				json->Write("fovy", pCamera.Fov);
+				json.Write("type", "perspective");
+				json.Write("fovy", pCamera.Fov);
 			}
 			if (pCamera.DofEnabled) {
-				json->Write("focusDistance", pCamera.DofDistance);
-				json->Write("apertureRadius", pCamera.DofAperture);
+				json.Write("focusDistance", pCamera.DofDistance);
+				json.Write("apertureRadius", pCamera.DofAperture);
 			}
-			json->EndObject();
+			json.EndObject();
 		}
 		
-		private unsafe void ExportRenderer(OsprayJsonWriter* json, IView pView) {
+		private void ExportRenderer(OsprayJsonWriter json, IView pView) {
 			RenderSettings settings = mMain.GetRenderer().GetRenderSettings();
 			
-			json->BeginObject("renderer");
-			json->Write("width", pView.Width);
-			json->Write("height", pView.Height);
-			json->Write("pathtracingDepth", settings.PathtracingDepth);
-			json->Write("varianceThreshold", settings.VarianceThreshold);
-			json->EndObject();
+			json.BeginObject("renderer");
+			json.Write("width", pView.Width);
+			json.Write("height", pView.Height);
+			json.Write("pathtracingDepth", settings.PathtracingDepth);
+			json.Write("varianceThreshold", settings.VarianceThreshold);
+			json.EndObject();
 		}
 		
-		private unsafe void ExportLights(OsprayJsonWriter* json) {
+		private void ExportLights(OsprayJsonWriter json) {
 			Renderer renderer = mMain.GetRenderer();
 			
-			json->BeginArray("lights");
+			json.BeginArray("lights");
 			ExportLight(json, Exporter.ConvertAmbientLight(Color.White, mMain.GetLights().AmbientIntensity), "ambient");
 			if (renderer.SunEnabled) {
 				ExportLight(json, Exporter.ConvertSunLight(renderer.SunColor, renderer.SunPower, renderer.SunAzimuth, renderer.SunAltitude), "sun");
@@ -87,14 +86,14 @@ namespace pelvitor.ospray
 			for (int i = 0; i < lights.Count; i++) {
 				ExportLight(json, Exporter.ConvertLight(lights[i], scaleFactor), "light" + i);
 			}
-			json->EndArray();
+			json.EndArray();
 		}
 		
 		/// <summary>
 		/// Writes one material per material name or mesh colour, each distinct mesh once, optimized
 		/// as for rendering, and one instance per placement of a mesh in the scene.
 		/// </summary>
-		private unsafe void ExportMeshes(OsprayJsonWriter* json) {
+		private void ExportMeshes(OsprayJsonWriter json) {
 			List<GeMesh> placedMeshes = new List<GeMesh>();
 			List<GeMatrix> placements = new List<GeMatrix>();
 			CollectMeshes(mMain.GetGeometry().GetRootComponent(), new GeMatrix(), placedMeshes, placements);
@@ -105,7 +104,7 @@ namespace pelvitor.ospray
 			List<int> meshMaterials = new List<int>();
 			Dictionary<string, int> materialIds = new Dictionary<string, int>();
 			
-			json->BeginArray("materials");
+			json.BeginArray("materials");
 			foreach (GeMesh geMesh in placedMeshes) {
 				if (meshIds.ContainsKey(geMesh)) {
 					continue;
@@ -127,43 +126,43 @@ namespace pelvitor.ospray
 				if (!materialIds.TryGetValue(key, out materialId)) {
 					materialId = materialIds.Count;
 					materialIds.Add(key, materialId);
-					json->BeginObject(null);
-					json->Write("id", materialId);
-					json->Write("name", key);
-					json->Write("diffuseColor", (named ? dbMaterial.DiffuseColor : geMesh.Color).ToVector3f());
-					json->EndObject();
+					json.BeginObject(null);
+					json.Write("id", materialId);
+					json.Write("name", key);
+					json.Write("diffuseColor", (named ? dbMaterial.DiffuseColor : geMesh.Color).ToVector3f());
+					json.EndObject();
 				}
 				meshes.Add(optimized);
 				meshMaterials.Add(materialId);
 			}
-			json->EndArray();
+			json.EndArray();
 			
-			json->BeginArray("meshes");
+			json.BeginArray("meshes");
 			for (int i = 0; i < meshes.Count; i++) {
-				json->BeginObject(null);
-				json->Write("id", i);
-				json->Write("material", meshMaterials[i]);
-				json->Write("vertices", meshes[i].Vertices.ToFloatArray());
+				json.BeginObject(null);
+				json.Write("id", i);
+				json.Write("material", meshMaterials[i]);
+				json.Write("vertices", meshes[i].Vertices.ToFloatArray());
 				if (meshes[i].Normals != null) {
-					json->Write("normals", meshes[i].Normals.ToFloatArray());
+					json.Write("normals", meshes[i].Normals.ToFloatArray());
 				}
-				json->Write("indices", meshes[i].Indices);
-				json->EndObject();
+				json.Write("indices", meshes[i].Indices);
+				json.EndObject();
 			}
-			json->EndArray();
+			json.EndArray();
 			
-			json->BeginArray("instances");
+			json.BeginArray("instances");
 			for (int i = 0; i < placedMeshes.Count; i++) {
 				int meshId = meshIds[placedMeshes[i]];
 				if (meshId < 0) {
 					continue;
 				}
-				json->BeginObject(null);
-				json->Write("mesh", meshId);
-				json->Write("transform", placements[i].ToFloatArray());
-				json->EndObject();
+				json.BeginObject(null);
+				json.Write("mesh", meshId);
+				json.Write("transform", placements[i].ToFloatArray());
+				json.EndObject();
 			}
-			json->EndArray();
+			json.EndArray();
 		}
 		
 		private void CollectMeshes(GeComponent pComponent, GeMatrix pMatrix, List<GeMesh> pMeshes, List<GeMatrix> pMatrices) {
@@ -187,51 +186,51 @@ namespace pelvitor.ospray
 		/// Opens a light's object with what every light has; the caller adds its own fields and
 		/// closes it.
 		/// </summary>
-		private unsafe void BeginLight(OsprayJsonWriter* json, Light pLight, string pId, string pType) {
-			json->BeginObject(null);
-			json->Write("id", pId);
-			json->Write("type", pType);
-			json->Write("color", pLight.Color);
-			json->Write("intensity", pLight.Intensity);
+		private void BeginLight(OsprayJsonWriter json, Light pLight, string pId, string pType) {
+			json.BeginObject(null);
+			json.Write("id", pId);
+			json.Write("type", pType);
+			json.Write("color", pLight.Color);
+			json.Write("intensity", pLight.Intensity);
 		}
 		
-		private unsafe void ExportAmbientLight(OsprayJsonWriter* json, Light pLight, string pId) {
+		private void ExportAmbientLight(OsprayJsonWriter json, Light pLight, string pId) {
 			BeginLight(json, pLight, pId, "ambient");
-			json->EndObject();
+			json.EndObject();
 		}
 
-		private unsafe void ExportSpotLight(OsprayJsonWriter* json, Light pLight, string pId) {
+		private void ExportSpotLight(OsprayJsonWriter json, Light pLight, string pId) {
 			BeginLight(json, pLight, pId, "spot");
-			json->Write("position", pLight.Position);
-			json->Write("direction", pLight.Direction);
-			json->Write("openingAngle", pLight.OpeningAngle);
-			json->Write("penumbraAngle", pLight.PenumbraAngle);
-			json->EndObject();
+			json.Write("position", pLight.Position);
+			json.Write("direction", pLight.Direction);
+			json.Write("openingAngle", pLight.OpeningAngle);
+			json.Write("penumbraAngle", pLight.PenumbraAngle);
+			json.EndObject();
 		}
 
-		private unsafe void ExportPointLight(OsprayJsonWriter* json, Light pLight, string pId) {
+		private void ExportPointLight(OsprayJsonWriter json, Light pLight, string pId) {
 			BeginLight(json, pLight, pId, "sphere");
-			json->Write("position", pLight.Position);
-			json->Write("radius", pLight.Size);
-			json->EndObject();
+			json.Write("position", pLight.Position);
+			json.Write("radius", pLight.Size);
+			json.EndObject();
 		}
 
-		private unsafe void ExportDirectionalLight(OsprayJsonWriter* json, Light pLight, string pId) {
+		private void ExportDirectionalLight(OsprayJsonWriter json, Light pLight, string pId) {
 			BeginLight(json, pLight, pId, "distant");
-			json->Write("direction", pLight.Direction);
-			json->Write("angularDiameter", pLight.Size);
-			json->EndObject();
+			json.Write("direction", pLight.Direction);
+			json.Write("angularDiameter", pLight.Size);
+			json.EndObject();
 		}
 
-		private unsafe void ExportAreaLight(OsprayJsonWriter* json, Light pLight, string pId) {
+		private void ExportAreaLight(OsprayJsonWriter json, Light pLight, string pId) {
 			BeginLight(json, pLight, pId, "quad");
-			json->Write("position", pLight.Position);
-			json->Write("edge1", pLight.Edge1);
-			json->Write("edge2", pLight.Edge2);
-			json->EndObject();
+			json.Write("position", pLight.Position);
+			json.Write("edge1", pLight.Edge1);
+			json.Write("edge2", pLight.Edge2);
+			json.EndObject();
 		}
 
-		private unsafe void ExportLight(OsprayJsonWriter* json, Light pLight, string pId) {
+		private void ExportLight(OsprayJsonWriter json, Light pLight, string pId) {
 			// Missing lights and lights with zero intensity add nothing to the scene, so nothing
 			// is written for them.
 			if (pLight == null || pLight.Intensity == 0) {

@@ -26,9 +26,9 @@ namespace pelvitor.ospray
 		private byte[] mLatestImageData;
 		private int mLatestImageWidth;
 		private int mLatestImageHeight;
-		private unsafe IRenderOverlay mRenderOverlay;
-		private unsafe ChangeListener mChangeListener;
-		private unsafe IView mActiveView;
+		private IRenderOverlay mRenderOverlay;
+		private ChangeListener mChangeListener;
+		private IView mActiveView;
 		private Boolean mShowOverlayOnNextUpdate;
 		/// <summary>
 		/// Set only by the lock-camera timer, which edits restart, so the lock returns only after
