@@ -229,9 +229,9 @@ internal partial class Module1
         /// Clears the out pointer and returns the same fixed code for every request, so no
         /// interface is ever handed out.
         /// </summary>
-        internal unsafe static uint QueryInterface(eom.IUnknown* _param0, void* _param1, void** ptr)
+        internal unsafe static uint QueryInterface(eom.IUnknown* _this, void* pIid, void** pObject)
 		{
-            *(int*)ptr = 0;
+            *(int*)pObject = 0;
             return 2147500034u;
         }
 

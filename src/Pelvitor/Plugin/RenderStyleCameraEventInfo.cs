@@ -19,11 +19,11 @@ namespace pelvitor.plugin
             
         }
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool d)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool pDisposing)
         {
             // The native object is released only on explicit disposal; a call with false releases
             // nothing.
-            if (d)
+            if (pDisposing)
             {
                 // The release sits in finally because a thread abort cannot interrupt a finally
                 // block partway; the empty try exists only for that.
@@ -98,9 +98,9 @@ namespace pelvitor.plugin
         public void dmp() {
         }
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool d)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool pDisposing)
         {
-            if (d)
+            if (pDisposing)
             {
                 try {
                 } finally {
@@ -129,8 +129,8 @@ namespace pelvitor.plugin
 		}
 		#region IDisposable
 		[System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool d) {
-			if(d)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool pDisposing) {
+			if (pDisposing)
 			{
 				try {
 				} finally {

@@ -106,9 +106,9 @@ namespace pelvitor.plugin
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool d)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool pDisposing)
         {
-            if (d)
+            if (pDisposing)
             {
                 // The finally block disposes mVectorRep even when the release throws.
                 try
