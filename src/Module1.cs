@@ -192,7 +192,7 @@ internal partial class Module1
             }
             // The key is written before the value, so the order of these calls must stay.
             Module1.PrettyPrefix((rapidjson.PrettyWriter*)_this, rapidjson.Type.kStringType);
-            Module1.WriteString((rapidjson.Writer*)_this, pName, (uint)((int)(nameEnd - pName)));
+            Module1.WriteString((rapidjson.Writer*)_this, pName, (uint)(nameEnd - pName));
             Module1.Double((rapidjson.PrettyWriter*)_this, pValue);
         }
 
@@ -209,7 +209,7 @@ internal partial class Module1
                 while (*nameEnd != 0);
             }
             Module1.PrettyPrefix(writer, rapidjson.Type.kStringType);
-            Module1.WriteString((rapidjson.Writer*)_this, pName, (uint)((int)(nameEnd - pName)));
+            Module1.WriteString((rapidjson.Writer*)_this, pName, (uint)(nameEnd - pName));
             // The value has the same rules as the name: non-null, NUL-terminated, length without
             // the terminator.
             sbyte* valueEnd = pValue;
@@ -222,7 +222,7 @@ internal partial class Module1
                 while (*valueEnd != 0);
             }
             Module1.PrettyPrefix(writer, rapidjson.Type.kStringType);
-            Module1.WriteString((rapidjson.Writer*)_this, pValue, (uint)((int)(valueEnd - pValue)));
+            Module1.WriteString((rapidjson.Writer*)_this, pValue, (uint)(valueEnd - pValue));
         }
 
         /// <summary>
@@ -324,7 +324,7 @@ internal partial class Module1
                 while (*nameEnd != 0);
             }
             Module1.PrettyPrefix(writer, rapidjson.Type.kStringType);
-            Module1.WriteString((rapidjson.Writer*)_this, pName, (uint)((int)(nameEnd - pName)));
+            Module1.WriteString((rapidjson.Writer*)_this, pName, (uint)(nameEnd - pName));
             // The value type is announced before the bool itself is written, matching the string
             // case.
             rapidjson.Type type;

@@ -590,7 +590,7 @@ namespace pelvitor.ospray
             if (pDbMat == null)
                 return false;
 
-            return pDbMat.DiffuseTextureImage != null || pDbMat.BumpTextureImage != null ? true : false;
+            return pDbMat.DiffuseTextureImage != null || pDbMat.BumpTextureImage != null;
         }
 
         /* Converts a database material into an OSPRay material. */
@@ -646,7 +646,7 @@ namespace pelvitor.ospray
             if (pMat.Type == MaterialType.Glass ||
                 pMat.Type == MaterialType.GlassTranslucent)
             {
-                pMat.UseThinGlass = ((pIsRoomLayer || this.mOptions.UseThinGlass) ? true : false);
+                pMat.UseThinGlass = pIsRoomLayer || this.mOptions.UseThinGlass;
             }
             else
             {
