@@ -32,7 +32,7 @@ class TestCallback : IRenderCallback
 public class ImageTests
 {
     // 3x2 image (odd width: FreeImage pads its 24-bit rows), top row reddish, bottom row bluish,
-    // bright to ImageBitsPerPixel, alpha 1, 0.5, 0.
+    // bright to dim, alpha 1, 0.5, 0.
     static readonly float[] Pixels =
     {
         2, 0.5f, 0.5f, 1,  1, 0.25f, 0.25f, 0.5f,  0.05f, 0.0125f, 0.0125f, 0,
